@@ -11,21 +11,16 @@ using System.Threading.Tasks;
 using AskiaCore;
 
 using CcaAPI.Enums;
-using CcaAPI.Exceptions;
 using CcaAPI.Helpers;
 using CcaAPI.Interfaces;
 using CcaAPI.Models;
 
 using ContactCenter;
-using ContactCenter.LicenseManager;
 using ContactCenter.Models.CcaObject;
 using ContactCenter.Models.Shared;
-using ContactCenter.Models.Socket.In;
-using ContactCenter.Models.Socket.Out;
 
 using Enums = ContactCenter.Enums;
 using ResultCode = ContactCenter.Enums.ResultCode;
-using SRH = CcaAPI.SequentialRequestHelper;
 
 namespace CcaAPI
 {

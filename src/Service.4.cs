@@ -11,7 +11,6 @@ using log4net.Core;
 using System.Data;
 using ContactCenter.Enums;
 using CcaAPI.Helpers;
-using CcaUtilities;
 using Newtonsoft.Json;
 using ContactCenter;
 using ContactCenter.Models.CcaObject;

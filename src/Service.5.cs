@@ -1,9 +1,9 @@
 using CcaAPI.Interfaces;
 using ContactCenter;
 using ContactCenter.Enums;
-using ContactCenter.Helpers;
 using ContactCenter.Models;
 using ContactCenter.Models.CcaObject.Enums;
+using ContactCenter.Models.Supervisor;
 using ContactCenter.SocketBase;
 using System;
 using System.Collections.Generic;

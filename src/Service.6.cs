@@ -1,21 +1,10 @@
 using ContactCenter;
 using ContactCenter.Enums;
-using ContactCenter.Helpers;
-using ContactCenter.Models.CallingList;
 using ContactCenter.Models.CcaObject;
-using ContactCenter.Models.Communication;
-using ContactCenter.Models.Contact;
-using ContactCenter.Models.DialingMode;
-using ContactCenter.Models.Language;
-using ContactCenter.Models.Misc;
-using ContactCenter.Models.Qa;
 using ContactCenter.Models.Quota;
-using ContactCenter.Models.Reports;
-using ContactCenter.Models.ReportSetting;
 using ContactCenter.Models.Shared;
-using ContactCenter.Options;
+using ContactCenter.Models.Supervisor;
 using ContactCenter.SocketBase;
-using ContactCenter.Socket.Starlink;
 using CcaAPI.Helpers;
 using CcaAPI.Interfaces;
 
@@ -105,7 +94,7 @@ namespace CcaAPI
                 }
                 return null;
             }
-            else if (tType == Enums.TokenType.AgentSession)
+            else if (tType == Enums.TokenType.Session)
             {
                 AgentSession ses = CcaObjectSerializer.DeserializeObject<AgentSession>(tData);
                 if (ses == null)

@@ -3,7 +3,6 @@ using CcaAPI.Helpers;
 using CcaAPI.Models;
 using ContactCenter;
 using ContactCenter.Enums;
-using ContactCenter.Helpers;
 using ContactCenter.Models.CcaObject;
 using ContactCenter.Models.CcaObject.Enums;
 using ContactCenter.Models.Shared;
@@ -15,7 +14,6 @@ using System.IO.Compression;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
-using static CcaAPI.Interfaces.Service;
 
 namespace CcaAPI.Interfaces
 {
@@ -51,7 +49,7 @@ namespace CcaAPI.Interfaces
         [OperationContract]
         CcaSocketConfiguration GetCcaConfiguration();
         [OperationContract]
-        ServiceConfiguration GetServiceConfiguration();
+        Helpers.ServiceConfiguration GetServiceConfiguration();
         [OperationContract]
         string GetServiceId();
         [OperationContract]

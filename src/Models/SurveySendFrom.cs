@@ -1,4 +1,3 @@
-using ContactCenter.Helpers;
 
 namespace CcaAPI.Models
 {

@@ -1,0 +1,8 @@
+namespace CcaAPI.Models
+{
+    public enum InterviewDataFormat
+    {
+        Dat,
+        Xml
+    }
+}

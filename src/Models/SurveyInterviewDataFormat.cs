@@ -1,0 +1,8 @@
+namespace CcaAPI.Models
+{
+    public enum SurveyInterviewDataFormat
+    {
+        DatFile,
+        XmlFile
+    }
+}
