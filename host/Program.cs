@@ -12,9 +12,9 @@ namespace CcaAPI.Host
     /// </summary>
     public static class Program
     {
-        public static ServiceHost Open(Uri httpBase, Uri tcpBase)
+        public static ServiceHost Open(Service service, Uri httpBase, Uri tcpBase)
         {
-            var host = new ServiceHost(typeof(Service), httpBase, tcpBase);
+            var host = new ServiceHost(service, httpBase, tcpBase);
             foreach (Type contract in typeof(Service).GetInterfaces().Where(i => i.IsDefined(typeof(ServiceContractAttribute), false)))
             {
                 var attribute = (ServiceContractAttribute)contract.GetCustomAttributes(typeof(ServiceContractAttribute), false)[0];
@@ -43,7 +43,7 @@ namespace CcaAPI.Host
         {
             log4net.Config.BasicConfigurator.Configure();
             var settings = ConfigurationManager.AppSettings;
-            ServiceHost host = Open(new Uri(settings["HttpBaseAddress"]), new Uri(settings["TcpBaseAddress"]));
+            ServiceHost host = Open(new Service(), new Uri(settings["HttpBaseAddress"]), new Uri(settings["TcpBaseAddress"]));
             foreach (var endpoint in host.Description.Endpoints)
                 Console.WriteLine(endpoint.Address.Uri);
             new Preloader().Preload(null);

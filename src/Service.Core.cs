@@ -76,9 +76,13 @@ namespace CcaAPI
 
         #region start-up
 
-        public Service()
+        public Service() : this(ServiceConfiguration.Load())
         {
-            _serviceConfig = ServiceConfiguration.Load();
+        }
+
+        public Service(ServiceConfiguration serviceConfig)
+        {
+            _serviceConfig = serviceConfig;
             _FileCache = new FileCache(_serviceConfig.FileCacheFolder);
             _sckHndl = new SocketHandler(_serviceConfig.CcaServerHost, _serviceConfig.CcaServerPort);
             _pushHandlers = new Dictionary<string, Action<SocketRequest>>

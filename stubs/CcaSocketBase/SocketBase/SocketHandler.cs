@@ -128,25 +128,7 @@ namespace ContactCenter.SocketBase
         {
             int len = payload == null ? 0 : payload.Length;
             fields.Insert(3, len.ToString());
-            StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < fields.Count; i++)
-            {
-                if (i > 0)
-                    sb.Append('\t');
-                foreach (char c in fields[i] ?? "")
-                {
-                    switch (c)
-                    {
-                        case '\\': sb.Append("\\\\"); break;
-                        case '\t': sb.Append("\\t"); break;
-                        case '\n': sb.Append("\\n"); break;
-                        case '\r': sb.Append("\\r"); break;
-                        default: sb.Append(c); break;
-                    }
-                }
-            }
-            sb.Append('\n');
-            byte[] line = Encoding.UTF8.GetBytes(sb.ToString());
+            byte[] line = Frame.EncodeLine(fields);
             lock (_writeLock)
             {
                 if (_stream == null)
@@ -164,19 +146,12 @@ namespace ContactCenter.SocketBase
             {
                 while (true)
                 {
-                    List<string> f = ReadLine(stream);
+                    List<string> f = Frame.ReadLine(stream);
                     if (f == null || f.Count < 4)
                         break;
                     long id = long.Parse(f[0]);
                     int len = int.Parse(f[3]);
-                    byte[] payload = null;
-                    if (len > 0)
-                    {
-                        payload = new byte[len];
-                        for (int read = 0, n; read < len; read += n)
-                            if ((n = stream.Read(payload, read, len - read)) <= 0)
-                                throw new EndOfStreamException();
-                    }
+                    byte[] payload = Frame.ReadPayload(stream, len);
                     f.RemoveAt(3);
                     string[] fields = new string[f.Count - 2];
                     fields[0] = f[1];
@@ -210,8 +185,48 @@ namespace ContactCenter.SocketBase
                 if (_pending.TryRemove(id, out Pending p))
                     p.Done.Set();
         }
+    }
 
-        private static List<string> ReadLine(Stream stream)
+    /// <summary>
+    /// The frame format shared by the socket handler and the CCA server stand-in.
+    /// </summary>
+    public static class Frame
+    {
+        public static byte[] EncodeLine(List<string> fields)
+        {
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < fields.Count; i++)
+            {
+                if (i > 0)
+                    sb.Append('\t');
+                foreach (char c in fields[i] ?? "")
+                {
+                    switch (c)
+                    {
+                        case '\\': sb.Append("\\\\"); break;
+                        case '\t': sb.Append("\\t"); break;
+                        case '\n': sb.Append("\\n"); break;
+                        case '\r': sb.Append("\\r"); break;
+                        default: sb.Append(c); break;
+                    }
+                }
+            }
+            sb.Append('\n');
+            return Encoding.UTF8.GetBytes(sb.ToString());
+        }
+
+        public static byte[] ReadPayload(Stream stream, int len)
+        {
+            if (len <= 0)
+                return null;
+            byte[] payload = new byte[len];
+            for (int read = 0, n; read < len; read += n)
+                if ((n = stream.Read(payload, read, len - read)) <= 0)
+                    throw new EndOfStreamException();
+            return payload;
+        }
+
+        public static List<string> ReadLine(Stream stream)
         {
             List<string> fields = new List<string>();
             List<byte> cur = new List<byte>();
