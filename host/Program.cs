@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.ServiceModel;
@@ -14,15 +15,36 @@ namespace CcaAPI.Host
     {
         public static ServiceHost Open(Service service, Uri httpBase, Uri tcpBase)
         {
-            var host = new ServiceHost(service, httpBase, tcpBase);
-            foreach (Type contract in typeof(Service).GetInterfaces().Where(i => i.IsDefined(typeof(ServiceContractAttribute), false)))
+            var host = new ServiceHost(service);
+            foreach (Type contract in Contracts())
             {
-                var attribute = (ServiceContractAttribute)contract.GetCustomAttributes(typeof(ServiceContractAttribute), false)[0];
-                Binding binding = attribute.CallbackContract == null ? (Binding)CreateHttpBinding() : CreateTcpBinding();
-                host.AddServiceEndpoint(contract, binding, contract.Name);
+                Binding binding = IsDuplex(contract) ? (Binding)CreateTcpBinding() : CreateHttpBinding();
+                host.AddServiceEndpoint(contract, binding, Address(httpBase, tcpBase, contract));
             }
             host.Open();
             return host;
+        }
+
+        /// <summary>
+        /// Where a contract is served: plain contracts under the HTTP base address; duplex ones under the net.tcp base address,
+        /// each on its own port counted up from the base address's, since Mono opens one listener per net.tcp endpoint.
+        /// </summary>
+        public static Uri Address(Uri httpBase, Uri tcpBase, Type contract)
+        {
+            if (!IsDuplex(contract))
+                return new Uri(httpBase, contract.Name);
+            int index = Contracts().Where(IsDuplex).ToList().IndexOf(contract);
+            return new UriBuilder(new Uri(tcpBase, contract.Name)) { Port = tcpBase.Port + index }.Uri;
+        }
+
+        private static IEnumerable<Type> Contracts()
+        {
+            return typeof(Service).GetInterfaces().Where(i => i.IsDefined(typeof(ServiceContractAttribute), false)).OrderBy(i => i.Name);
+        }
+
+        private static bool IsDuplex(Type contract)
+        {
+            return ((ServiceContractAttribute)contract.GetCustomAttributes(typeof(ServiceContractAttribute), false)[0]).CallbackContract != null;
         }
 
         private static BasicHttpBinding CreateHttpBinding()

@@ -60,17 +60,21 @@ namespace CcaServer
         {
             DataFolder = Path.GetDirectoryName(Path.GetFullPath(dataFile));
             Data = XDocument.Load(dataFile).Root;
-            RegisterCore();
+            RegisterSessions();
+            RegisterObjects();
             RegisterSurveys();
             RegisterQuota();
             RegisterLists();
+            RegisterCalls();
             RegisterReports();
         }
 
-        partial void RegisterCore();
+        partial void RegisterSessions();
+        partial void RegisterObjects();
         partial void RegisterSurveys();
         partial void RegisterQuota();
         partial void RegisterLists();
+        partial void RegisterCalls();
         partial void RegisterReports();
 
         private void Handle(string name, Func<Request, Answer> handler)

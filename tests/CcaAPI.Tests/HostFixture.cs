@@ -28,34 +28,50 @@ namespace CcaAPI.Tests
             int serverPort = CcaServer.Start(0);
             Service = new Service(new Helpers.ServiceConfiguration { CcaServerHost = "127.0.0.1", CcaServerPort = serverPort, ServiceAgentId = 1, ServicePassword = "service", ServiceModule = "CcaAPI", FileCacheFolder = FileCacheFolder });
             HttpBase = new Uri("http://127.0.0.1:" + FreePort() + "/CcaAPI/");
-            TcpBase = new Uri("net.tcp://127.0.0.1:" + FreePort() + "/CcaAPI/");
+            TcpBase = new Uri("net.tcp://127.0.0.1:" + FreePort(10) + "/CcaAPI/");
             Host = global::CcaAPI.Host.Program.Open(Service, HttpBase, TcpBase);
             IService_V1 client = Http<IService_V1>();
             for (int i = 0; i < 100 && string.IsNullOrEmpty(client.GetServiceId()); i++)
                 Thread.Sleep(100);
         }
 
-        public static int FreePort()
+        /// <summary>The first of count free loopback ports in a row.</summary>
+        public static int FreePort(int count = 1)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            for (int port = 20000 + new Random().Next(20000); ; port += count)
+            {
+                var listeners = new System.Collections.Generic.List<TcpListener>();
+                try
+                {
+                    for (int i = 0; i < count; i++)
+                    {
+                        listeners.Add(new TcpListener(IPAddress.Loopback, port + i));
+                        listeners[i].Start();
+                    }
+                    return port;
+                }
+                catch (SocketException)
+                {
+                }
+                finally
+                {
+                    listeners.ForEach(l => l.Stop());
+                }
+            }
         }
 
         /// <summary>A client of a plain contract over BasicHttpBinding, as a WCF client calls the host.</summary>
         public T Http<T>()
         {
             BasicHttpBinding binding = new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max };
-            return new ChannelFactory<T>(binding, new EndpointAddress(new Uri(HttpBase, typeof(T).Name))).CreateChannel();
+            return new ChannelFactory<T>(binding, new EndpointAddress(global::CcaAPI.Host.Program.Address(HttpBase, TcpBase, typeof(T)))).CreateChannel();
         }
 
         /// <summary>A client of a duplex contract over NetTcpBinding with the given callback object.</summary>
         public T Duplex<T>(object callback)
         {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max };
-            return new DuplexChannelFactory<T>(new InstanceContext(callback), binding, new EndpointAddress(new Uri(TcpBase, typeof(T).Name))).CreateChannel();
+            return new DuplexChannelFactory<T>(new InstanceContext(callback), binding, new EndpointAddress(global::CcaAPI.Host.Program.Address(HttpBase, TcpBase, typeof(T)))).CreateChannel();
         }
 
         /// <summary>Signs a seeded user in and returns the session token.</summary>
