@@ -3,6 +3,7 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build CcaAPI.sln -nologo -v q
+bash tests/db.sh
 mono stubs/CcaServer/bin/Debug/net48/CcaServer.exe 7000 &
 trap "kill $! 2>/dev/null" EXIT
 cd host/bin/Debug/net48

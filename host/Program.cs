@@ -37,9 +37,10 @@ namespace CcaAPI.Host
             return new UriBuilder(new Uri(tcpBase, contract.Name)) { Port = tcpBase.Port + index }.Uri;
         }
 
+        /// <summary>Longer names first: Mono gives a request to the first endpoint whose address starts its path (/IService takes /IService_V1).</summary>
         private static IEnumerable<Type> Contracts()
         {
-            return typeof(Service).GetInterfaces().Where(i => i.IsDefined(typeof(ServiceContractAttribute), false)).OrderBy(i => i.Name);
+            return typeof(Service).GetInterfaces().Where(i => i.IsDefined(typeof(ServiceContractAttribute), false)).OrderByDescending(i => i.Name);
         }
 
         private static bool IsDuplex(Type contract)

@@ -448,7 +448,7 @@ namespace CcaAPI
                     _FileCache.SetUploadFileToCacheProgressParameters(strDataToken, "", iRes, req.Bytes.Length);
                     _FileCache.CloseCachedObject(strDataToken);
                 } else {
-                    _FileCache.SetUploadFileToCacheProgressParameters(strDataToken, "", iRes, req.Bytes.Length);
+                    _FileCache.SetUploadFileToCacheProgressParameters(strDataToken, "", iRes, 0);
                 }
             });
 

@@ -92,7 +92,7 @@ namespace CcaAPI
                         }
                     }
                 }
-                return null;
+                return allowExpired && !(authData is ExternalSession) ? authData : null;
             }
             else if (tType == Enums.TokenType.Session)
             {

@@ -16,14 +16,8 @@ namespace CcaAPI
     {
         #region Calls
 
-        /// <summary>
-        /// Call searches by request id: owner token, state (StatisticNotUpToDate while pending) and found calls.
-        /// </summary>
         private readonly Dictionary<long, Tuple<string, ResultCode, List<StatCall>>> _findCallsResults = new Dictionary<long, Tuple<string, ResultCode, List<StatCall>>>();
 
-        /// <summary>
-        /// The calls matching all the criteria.
-        /// </summary>
         [Obsolete("FindCalls is deprecated, please use FindCallsByNestedCondition instead.")]
         public ResultCode FindCalls(string token, long firstResult, long maxResults, List<FindCallCondition> lstCriteria, ref List<StatCall> outLstResults)
         {
@@ -181,9 +175,6 @@ namespace CcaAPI
             return res;
         }
 
-        /// <summary>
-        /// Sends a message to the given agents.
-        /// </summary>
         public ResultCode SendMessage(string token, string message, int[] recipients)
         {
             return SendCommand("SNDMSG", token, message, JoinIds(recipients));
@@ -200,13 +191,13 @@ namespace CcaAPI
         /// </summary>
         public ResultCode SubscribeToCallEventNotifications(string token, string connectionId, string subscriptionId, long[] agentIds)
         {
-            AuthenticationRuntimeData authenticationData = this.GetAuthenticationRuntimeData(token);
+            AuthenticationRuntimeData authenticationData = GetAuthenticationRuntimeData(token);
             if (authenticationData == null) return ResultCode.InvalidToken;
             ICcaAPICallback callback = OperationContext.Current.GetCallbackChannel<ICcaAPICallback>();
             lock (authenticationData.Subscriptions)
             {
                 CallEventSubscription subscription = authenticationData.Subscriptions.OfType<CallEventSubscription>()
-                    .Where(s => s.ConnectionId == connectionId && s.Id == subscriptionId).SingleOrDefault();
+                    .SingleOrDefault(s => s.ConnectionId == connectionId && s.Id == subscriptionId);
                 if (subscription == null)
                 {
                     subscription = new CallEventSubscription() { Id = subscriptionId, ConnectionId = connectionId };
@@ -221,12 +212,12 @@ namespace CcaAPI
 
         public ResultCode UnsubscribeFromCallEventNotifications(string token, string connectionId, string subscriptionId)
         {
-            AuthenticationRuntimeData authenticationData = this.GetAuthenticationRuntimeData(token);
+            AuthenticationRuntimeData authenticationData = GetAuthenticationRuntimeData(token);
             if (authenticationData == null) return ResultCode.InvalidToken;
             lock (authenticationData.Subscriptions)
             {
                 CallEventSubscription subscription = authenticationData.Subscriptions.OfType<CallEventSubscription>()
-                    .Where(s => s.ConnectionId == connectionId && s.Id == subscriptionId).SingleOrDefault();
+                    .SingleOrDefault(s => s.ConnectionId == connectionId && s.Id == subscriptionId);
                 if (subscription != null)
                 {
                     subscription.ConnectionValid = false;

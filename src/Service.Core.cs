@@ -351,18 +351,9 @@ namespace CcaAPI
             return Convert.ToInt64(obj.GetType().GetProperty("Id").GetValue(obj));
         }
 
-        private CcaObjectType CcaTypeOf(Type objectType)
+        private static CcaObjectType CcaTypeOf(Type objectType)
         {
-            CcaObjectType ccaType;
-            if (Enum.TryParse(objectType.Name, out ccaType))
-                return ccaType;
-            foreach (CcaObjectType t in Enum.GetValues(typeof(CcaObjectType)))
-            {
-                Type o = null, s = null;
-                if (GetTypesForCcaObjectType(t, ref o, ref s) && o == objectType)
-                    return t;
-            }
-            throw new ArgumentException(objectType.Name + " is no CCA object type");
+            return (CcaObjectType)Enum.Parse(typeof(CcaObjectType), objectType.Name);
         }
 
         private static object DeserializeObject(Type objectType, string xml)
@@ -378,7 +369,7 @@ namespace CcaAPI
             objects = null;
             SocketRequest req = new SocketRequest("OBJGET")
             {
-                Args = new[] { token, objectType.Name, ids == null ? "" : string.Join(",", ids), properties == null ? "" : string.Join(",", properties), settings == null ? "" : CcaObjectSerializer.SerializeObject(settings) },
+                Args = new[] { token, objectType.Name, JoinIds(ids), JoinIds(properties), settings == null ? "" : CcaObjectSerializer.SerializeObject(settings) },
                 ParameterCount = new[] { 3 }
             };
             ResultCode res = SendQuery(req);
@@ -392,7 +383,8 @@ namespace CcaAPI
 
         /// <summary>
         /// Stores an object the server sent as XML in _objects, or removes it when the XML carries Deleted="true";
-        /// a changed task drops its cached working copy. Returns the object's id.
+        /// properties the XML leaves out keep their cached values. A changed task drops its cached working copy.
+        /// Returns the object's id.
         /// </summary>
         private long ApplyObjectXml(Type objectType, string xml)
         {
@@ -400,13 +392,13 @@ namespace CcaAPI
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xml);
             long id = IdOf(obj);
+            object cached = _objects.FirstOrDefault(m => m.ObjectType == objectType)?.Objects.FirstOrDefault(o => IdOf(o) == id);
+            foreach (PropertyInfo p in objectType.GetProperties().Where(p => cached != null && p.CanWrite && doc.DocumentElement[p.Name] == null))
+                p.SetValue(obj, p.GetValue(cached));
             StoreObject(objectType, id, doc.DocumentElement.GetAttribute("Deleted") == "true" ? null : obj);
             return id;
         }
 
-        /// <summary>
-        /// Replaces or adds the object with this id in _objects, or removes it when obj is null.
-        /// </summary>
         private void StoreObject(Type objectType, long id, object obj)
         {
             if (typeof(ContactCenter.Models.CcaObject.Task).IsAssignableFrom(objectType))
@@ -418,15 +410,10 @@ namespace CcaAPI
                 {
                     List<object> objects = memoryObject.Objects.ToList();
                     int index = objects.FindIndex(o => IdOf(o) == id);
-                    if (obj == null)
-                    {
-                        if (index >= 0)
-                            objects.RemoveAt(index);
-                    }
-                    else if (index >= 0)
-                        objects[index] = obj;
-                    else
-                        objects.Add(obj);
+                    if (index >= 0)
+                        objects.RemoveAt(index);
+                    if (obj != null)
+                        objects.Insert(index >= 0 ? index : objects.Count, obj);
                     memoryObject.Objects = objects;
                 }
             }
@@ -466,10 +453,10 @@ namespace CcaAPI
                             {
                                 subscription.CallbackProxy.NotifyCallEvent(subscription.ConnectionId, subscription.Id, callId, agentId, evt, time, callInfo);
                             }
-                            catch (System.ServiceModel.CommunicationException)
-                            { subscription.ConnectionValid = false; }
-                            catch (TimeoutException)
-                            { subscription.ConnectionValid = false; }
+                            catch (Exception e) when (e is System.ServiceModel.CommunicationException || e is TimeoutException)
+                            {
+                                subscription.ConnectionValid = false;
+                            }
                         }
                     }
                 }
@@ -495,17 +482,11 @@ namespace CcaAPI
         protected ResultCode GetTypedObjects<T>(string token, long[] ids, string[] properties, object settings, ref List<T> objLst)
         {
             checkThread();
-            SupervisorRestriction restriction = null;
             CcaObjectType ccaType = CcaTypeOf(typeof(T));
-            if (token != _sckHndl.ServiceToken)
-            {
-                AuthenticationRuntimeData auth = GetAuthenticationRuntimeData(token);
-                if (auth == null)
-                    return ResultCode.InvalidToken;
-                restriction = GetSupervisorRestriction(auth.RestrictionId);
-                if (restriction == null)
-                    return ResultCode.RestrictionRequired;
-            }
+            SupervisorRestriction restriction;
+            ResultCode res = GetTokenRestriction(token, out restriction);
+            if (res != ResultCode.OK)
+                return res;
             List<T> found = null;
             if (settings == null && GetTypedObjectsOnlyFromMemory(ids, ref found))
             {
@@ -524,13 +505,39 @@ namespace CcaAPI
             else
             {
                 List<object> objects;
-                ResultCode res = QueryObjects(token, typeof(T), ids, properties, settings, out objects);
+                res = QueryObjects(token, typeof(T), ids, properties, settings, out objects);
                 if (res != ResultCode.OK)
                     return res;
                 found = objects.Cast<T>().ToList();
             }
             objLst = found.Where(o => restriction == null || restriction.IsAllow(SupervisorRestriction.Option.View, ccaType, IdOf(o))).ToList();
             return ResultCode.OK;
+        }
+
+        /// <summary>
+        /// The restriction of the token's supervisor; null for the service token, which may do anything.
+        /// </summary>
+        private ResultCode GetTokenRestriction(string token, out SupervisorRestriction restriction)
+        {
+            restriction = null;
+            if (token == _sckHndl.ServiceToken)
+                return ResultCode.OK;
+            AuthenticationRuntimeData auth = GetAuthenticationRuntimeData(token);
+            if (auth == null)
+                return ResultCode.InvalidToken;
+            restriction = GetSupervisorRestriction(auth.RestrictionId);
+            return restriction == null ? ResultCode.RestrictionRequired : ResultCode.OK;
+        }
+
+        /// <summary>
+        /// The file behind dataToken; DownloadInProgress while it is incomplete.
+        /// </summary>
+        private ResultCode ReadCachedFile(string dataToken, ref byte[] data)
+        {
+            string message = "";
+            int progress = 0;
+            ResultCode res = _FileCache.DownloadFileFromCache(dataToken, ref data, ref message, ref progress);
+            return res == ResultCode.OK && progress != 100 ? ResultCode.DownloadInProgress : res;
         }
 
         /// <summary>
@@ -542,34 +549,25 @@ namespace CcaAPI
             checkThread();
             CcaObjectType ccaType = CcaTypeOf(typeof(T));
             long id = IdOf(obj);
-            if (token != _sckHndl.ServiceToken)
-            {
-                AuthenticationRuntimeData auth = GetAuthenticationRuntimeData(token);
-                if (auth == null)
-                    return ResultCode.InvalidToken;
-                SupervisorRestriction restriction = GetSupervisorRestriction(auth.RestrictionId);
-                if (restriction == null)
-                    return ResultCode.RestrictionRequired;
-                if (id == 0 ? !restriction.IsAllowNew(ccaType) : !restriction.IsAllow(SupervisorRestriction.Option.Edit, ccaType, id))
-                    return ResultCode.WebServiceAccessNoRightToCommand;
-            }
+            SupervisorRestriction restriction;
+            ResultCode res = GetTokenRestriction(token, out restriction);
+            if (res != ResultCode.OK)
+                return res;
+            if (restriction != null && (id == 0 ? !restriction.IsAllowNew(ccaType) : !restriction.IsAllow(SupervisorRestriction.Option.Edit, ccaType, id)))
+                return ResultCode.WebServiceAccessNoRightToCommand;
             byte[] data = null;
             if (!string.IsNullOrEmpty(dataToken))
             {
-                string message = "";
-                int progress = 0;
-                ResultCode cached = _FileCache.DownloadFileFromCache(dataToken, ref data, ref message, ref progress);
-                if (cached != ResultCode.OK)
-                    return cached;
-                if (progress != 100)
-                    return ResultCode.DownloadInProgress;
+                res = ReadCachedFile(dataToken, ref data);
+                if (res != ResultCode.OK)
+                    return res;
             }
             SocketRequest req = new SocketRequest("OBJSET")
             {
-                Args = new[] { token, typeof(T).Name, props == null ? "" : string.Join(",", props), CcaObjectSerializer.SerializeObject(obj) },
+                Args = new[] { token, typeof(T).Name, JoinIds(props), CcaObjectSerializer.SerializeObject(obj) },
                 ParameterCount = new[] { 4 }
             };
-            ResultCode res = SendQuery(req, data: data);
+            res = SendQuery(req, data: data);
             if (res == ResultCode.OK)
             {
                 objid = long.Parse(req.Answer[2]);
@@ -582,19 +580,13 @@ namespace CcaAPI
         {
             checkThread();
             CcaObjectType ccaType = CcaTypeOf(typeof(T));
-            if (token != _sckHndl.ServiceToken)
-            {
-                AuthenticationRuntimeData auth = GetAuthenticationRuntimeData(token);
-                if (auth == null)
-                    return ResultCode.InvalidToken;
-                SupervisorRestriction restriction = GetSupervisorRestriction(auth.RestrictionId);
-                if (restriction == null)
-                    return ResultCode.RestrictionRequired;
-                if (!restriction.IsAllowDelete(ccaType) || !restriction.IsAllow(SupervisorRestriction.Option.View, ccaType, id))
-                    return ResultCode.WebServiceAccessNoRightToCommand;
-            }
-            SocketRequest req = new SocketRequest("OBJDEL") { Args = new[] { token, typeof(T).Name, id.ToString() }, ParameterCount = new[] { 2 } };
-            ResultCode res = SendQuery(req);
+            SupervisorRestriction restriction;
+            ResultCode res = GetTokenRestriction(token, out restriction);
+            if (res != ResultCode.OK)
+                return res;
+            if (restriction != null && (!restriction.IsAllowDelete(ccaType) || !restriction.IsAllow(SupervisorRestriction.Option.View, ccaType, id)))
+                return ResultCode.WebServiceAccessNoRightToCommand;
+            res = SendQuery(new SocketRequest("OBJDEL") { Args = new[] { token, typeof(T).Name, id.ToString() }, ParameterCount = new[] { 2 } });
             if (res == ResultCode.OK)
                 StoreObject(typeof(T), id, null);
             return res;
@@ -604,13 +596,9 @@ namespace CcaAPI
 
         #region supervisor actions and events
 
-        /// <summary>
-        /// Writes an entry to the server's supervisor action log.
-        /// </summary>
         protected ResultCode AddSupervisorAction(string token, int objectType, long objectId, Enums.SupervisorAction action, string details)
         {
-            SocketRequest req = new SocketRequest("SUPACT") { Args = new[] { token, objectType.ToString(), objectId.ToString(), ((int)action).ToString(), details ?? "" }, ParameterCount = new[] { 2 } };
-            return SendQuery(req);
+            return SendCommand("SUPACT", token, objectType.ToString(), objectId.ToString(), ((int)action).ToString(), details);
         }
 
         /// <summary>

@@ -15,18 +15,18 @@ namespace CcaAPI
         /// </summary>
         public string UploadFile(string apiToken, string fileName, byte[] file)
         {
-            if (GetAuthenticationRuntimeData(apiToken) == null || file == null)
-                return null;
-            string dataToken = _FileCache.GetDataToken(fileName, true);
-            _FileCache.UploadFileToCache(file, dataToken, "", 100, file.Length, true);
-            _FileCache.SetUploadFileToCacheProgressParameters(dataToken, "", ResultCode.Success, file.Length);
-            return dataToken;
+            return AppendToCachedFile(apiToken, fileName, file, "");
         }
 
         /// <summary>
         /// Appends a part to the file behind dataToken, or starts a new file when dataToken is empty.
         /// </summary>
         public string UploadFilePart(string apiToken, byte[] file, string dataToken = "")
+        {
+            return AppendToCachedFile(apiToken, "", file, dataToken);
+        }
+
+        private string AppendToCachedFile(string apiToken, string fileName, byte[] file, string dataToken)
         {
             if (GetAuthenticationRuntimeData(apiToken) == null || file == null)
                 return null;
@@ -35,10 +35,10 @@ namespace CcaAPI
             long size = 0;
             ResultCode result = ResultCode.Success;
             if (string.IsNullOrEmpty(dataToken))
-                dataToken = _FileCache.GetDataToken("", true);
+                dataToken = _FileCache.GetDataToken(fileName, true);
             else if (!_FileCache.GetFileInfo(dataToken, ref progress, ref name, ref size, ref result))
                 return null;
-            _FileCache.UploadFileToCache(file, dataToken, "", 100, file.Length, false);
+            _FileCache.UploadFileToCache(file, dataToken, "", 100);
             _FileCache.SetUploadFileToCacheProgressParameters(dataToken, "", ResultCode.Success, size + file.Length);
             return dataToken;
         }
@@ -48,12 +48,8 @@ namespace CcaAPI
         /// </summary>
         public bool DownloadFile(string apiToken, string dataToken, ref byte[] bytes)
         {
-            if (GetAuthenticationRuntimeData(apiToken) == null)
-                return false;
             byte[] data = null;
-            string message = "";
-            int progress = 0;
-            if (_FileCache.DownloadFileFromCache(dataToken, ref data, ref message, ref progress) != ResultCode.Success || progress != 100)
+            if (GetAuthenticationRuntimeData(apiToken) == null || ReadCachedFile(dataToken, ref data) != ResultCode.Success)
                 return false;
             bytes = data;
             return true;
@@ -106,9 +102,8 @@ namespace CcaAPI
 
         public string GetApplicationFileVersion(AppFileType appFile)
         {
-            checkThread();
-            SocketRequest req = new SocketRequest("APFVER") { Args = new[] { appFile.ToString() }, ParameterCount = new[] { 3 } };
-            return SendQuery(req) == ResultCode.OK ? req.Answer[2] : null;
+            string[] answer;
+            return SendCommand("APFVER", out answer, appFile.ToString()) == ResultCode.OK ? answer[2] : null;
         }
 
         /// <summary>
@@ -129,7 +124,7 @@ namespace CcaAPI
             if (SendQuery(req, -1) != ResultCode.OK || req.Bytes == null)
                 return null;
             _FileCache.GetDataTokenForString(identifier, req.Answer[2], true);
-            _FileCache.UploadFileToCache(req.Bytes, dataToken, "", 100, req.Bytes.Length, true);
+            _FileCache.UploadFileToCache(req.Bytes, dataToken, "", 100, close: true);
             _FileCache.SetUploadFileToCacheProgressParameters(dataToken, "", ResultCode.Success, req.Bytes.Length);
             return dataToken;
         }

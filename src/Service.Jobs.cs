@@ -1,14 +1,13 @@
-using CcaAPI.Helpers;
 using CcaAPI.Models;
 using ContactCenter;
 using ContactCenter.Enums;
 using ContactCenter.Models.CcaObject;
 using ContactCenter.Models.Shared;
+using ContactCenter.Models.Supervisor;
 using Npgsql;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ServiceModel;
 
 namespace CcaAPI
 {
@@ -78,24 +77,12 @@ namespace CcaAPI
         /// </summary>
         public ResultCode ImportStatistics(string token, string dataToken, bool CreateSimpleObjectsWhenNoMatchFound)
         {
-            checkThread();
-            try
-            {
-                byte[] data = null;
-                string message = "";
-                int progress = 0;
-                ResultCode res = _FileCache.DownloadFileFromCache(dataToken, ref data, ref message, ref progress);
-                if (res != ResultCode.OK)
-                    return res;
-                if (progress != 100)
-                    return ResultCode.DownloadInProgress;
-                SocketRequest req = new SocketRequest("STAIMP") { Args = new string[] { token, CreateSimpleObjectsWhenNoMatchFound ? "1" : "0" }, ParameterCount = new int[] { 2 } };
-                return SendQuery(req, timeout: -1, data: data);
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            byte[] data = null;
+            ResultCode res = ReadCachedFile(dataToken, ref data);
+            if (res != ResultCode.OK)
+                return res;
+            SocketRequest req = new SocketRequest("STAIMP") { Args = new string[] { token, CreateSimpleObjectsWhenNoMatchFound ? "1" : "0" }, ParameterCount = new int[] { 2 } };
+            return SendRequest(req, -1, data);
         }
 
         #endregion Statistics
@@ -107,11 +94,10 @@ namespace CcaAPI
         /// </summary>
         public ResultCode TestDatabaseConnectionString(string token, string connectionString, ref string error)
         {
-            AuthenticationRuntimeData auth = GetAuthenticationRuntimeData(token);
-            if (auth == null)
-                return ResultCode.InvalidToken;
-            if (GetSupervisorRestriction(auth.RestrictionId) == null)
-                return ResultCode.RestrictionRequired;
+            SupervisorRestriction restriction;
+            ResultCode res = GetTokenRestriction(token, out restriction);
+            if (res != ResultCode.OK)
+                return res;
             try
             {
                 using (NpgsqlConnection connection = new NpgsqlConnection(connectionString))

@@ -15,22 +15,36 @@ namespace CcaAPI
         #region command helpers
 
         /// <summary>
-        /// Sends a command and hands back the answer fields; socket and conversion failures reach the client as a Fault.
+        /// SendQuery once the communication threads run; socket failures reach the client as a Fault.
         /// </summary>
-        private ResultCode SendCommand(string name, out string[] answer, params string[] args)
+        private ResultCode SendRequest(SocketRequest req, int timeout = 0, byte[] data = null)
         {
             checkThread();
             try
             {
-                SocketRequest req = new SocketRequest(name) { Args = args, ParameterCount = new int[] { args.Length } };
-                ResultCode res = SendQuery(req);
-                answer = req.Answer;
-                return res;
+                return SendQuery(req, timeout, data);
             }
             catch (Exception e)
             {
                 throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
             }
+        }
+
+        private ResultCode SendCommand(string name, out SocketRequest req, params string[] args)
+        {
+            req = new SocketRequest(name) { Args = args, ParameterCount = new int[] { args.Length } };
+            return SendRequest(req);
+        }
+
+        /// <summary>
+        /// Sends a command and hands back the answer fields.
+        /// </summary>
+        private ResultCode SendCommand(string name, out string[] answer, params string[] args)
+        {
+            SocketRequest req;
+            ResultCode res = SendCommand(name, out req, args);
+            answer = req.Answer;
+            return res;
         }
 
         private ResultCode SendCommand(string name, params string[] args)
@@ -51,28 +65,33 @@ namespace CcaAPI
         /// </summary>
         private ResultCode StartFind<T>(Dictionary<long, Tuple<string, ResultCode, List<T>>> results, string rootName, ref long requestId, string name, params string[] args)
         {
-            checkThread();
-            try
+            SocketRequest req;
+            ResultCode res = SendCommand(name, out req, args);
+            if (res != ResultCode.OK)
+                return res;
+            lock (results)
+                results[req.Id] = Tuple.Create(args[0], ResultCode.StatisticNotUpToDate, (List<T>)null);
+            RegisterPendingRequest(req, r =>
             {
-                SocketRequest req = new SocketRequest(name) { Args = args, ParameterCount = new int[] { args.Length } };
-                ResultCode res = SendQuery(req);
-                if (res != ResultCode.OK)
-                    return res;
-                lock (results)
-                    results[req.Id] = Tuple.Create(args[0], ResultCode.StatisticNotUpToDate, (List<T>)null);
-                RegisterPendingRequest(req, r =>
-                {
-                    ResultCode final = ResultCodeEnum.Parse(r.Answer[1]);
-                    List<T> found = final == ResultCode.OK ? CcaObjectSerializer.DeserializeObjects<T>(r.Answer[2], rootName) : null;
-                    lock (results)
-                        results[r.Id] = Tuple.Create(args[0], final, found);
-                });
-                requestId = req.Id;
-                return ResultCode.OK;
-            }
-            catch (Exception e)
+                ResultCode final = ResultCodeEnum.Parse(r.Answer[1]);
+                FinishFind(results, r.Id, final, final == ResultCode.OK ? CcaObjectSerializer.DeserializeObjects<T>(r.Answer[2], rootName) : null);
+            });
+            requestId = req.Id;
+            return ResultCode.OK;
+        }
+
+        /// <summary>
+        /// Stores the search's final state under its request id; false while the search is not registered yet.
+        /// </summary>
+        private static bool FinishFind<T>(Dictionary<long, Tuple<string, ResultCode, T>> results, long requestId, ResultCode result, T found)
+        {
+            lock (results)
             {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
+                Tuple<string, ResultCode, T> entry;
+                if (!results.TryGetValue(requestId, out entry))
+                    return false;
+                results[requestId] = Tuple.Create(entry.Item1, result, found);
+                return true;
             }
         }
 
@@ -160,9 +179,6 @@ namespace CcaAPI
 
         #region List contacts
 
-        /// <summary>
-        /// Contact searches by request id: owner token, state (StatisticNotUpToDate while pending) and found contacts.
-        /// </summary>
         private readonly Dictionary<long, Tuple<string, ResultCode, List<ListContact>>> _findListContactsResults = new Dictionary<long, Tuple<string, ResultCode, List<ListContact>>>();
 
         /// <summary>

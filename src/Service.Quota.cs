@@ -7,11 +7,9 @@ using ContactCenter.Enums;
 using ContactCenter.Models.CcaObject.Enums;
 using ContactCenter.Models.Quota;
 using ContactCenter.Models.Supervisor;
-using ContactCenter.SocketBase;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Text;
@@ -20,8 +18,6 @@ namespace CcaAPI
 {
     public partial class Service
     {
-        #region quota objects
-
         /// <summary>
         /// What a caller of GetQuotaFactory changes: nothing, values (refused while another user holds the lock) or the
         /// tree (only under the caller's own lock).
@@ -34,32 +30,29 @@ namespace CcaAPI
         }
 
         /// <summary>
-        /// Gives the quota object of a survey task, reading its task file from the server when it is not in memory and
-        /// load is set. A session may read and edit, the service token only read; quotaToken must name a node (0: root).
+        /// Gives the quota object of a survey task, read from the server when load is set. The service token may only
+        /// read; quotaToken must name a node (0: root).
         /// </summary>
         public ResultCode GetQuotaFactory(string token, long taskId, out QuotaObject quotaObject, QuotaEditType editType, int quotaToken, bool load)
         {
             quotaObject = null;
-            AuthenticationRuntimeData runtimeData = GetAuthenticationRuntimeData(token);
-            if (runtimeData == null && (editType != QuotaEditType.none || string.IsNullOrEmpty(token) || token != _sckHndl.ServiceToken))
+            if (GetAuthenticationRuntimeData(token) == null && (editType != QuotaEditType.none || string.IsNullOrEmpty(token) || token != _sckHndl.ServiceToken))
                 return ResultCode.AuthenticateFailed_InvalidToken;
 
             QuotaObject found;
             lock (_objectsLock)
             {
-                MemoryObject memoryObject = _objects.SingleOrDefault(o => o.ObjectType == typeof(QuotaObject));
-                if (memoryObject == null)
-                {
-                    memoryObject = new MemoryObject() { ObjectType = typeof(QuotaObject), Objects = new List<object>() };
-                    _objects.Add(memoryObject);
-                }
-                found = memoryObject.Objects.Cast<QuotaObject>().SingleOrDefault(o => o.SurveyId == taskId);
+                found = QuotaObjects().SingleOrDefault(o => o.SurveyId == taskId);
                 if (found == null)
                 {
                     if (!load)
                         return ResultCode.NotFound;
                     found = new QuotaObject() { SurveyId = taskId };
-                    memoryObject.Objects = new List<object>(memoryObject.Objects) { found };
+                    MemoryObject memoryObject = _objects.SingleOrDefault(o => o.ObjectType == typeof(QuotaObject));
+                    if (memoryObject == null)
+                        _objects.Add(new MemoryObject() { ObjectType = typeof(QuotaObject), Objects = new List<object>() { found } });
+                    else
+                        memoryObject.Objects = new List<object>(memoryObject.Objects) { found };
                 }
             }
 
@@ -77,7 +70,7 @@ namespace CcaAPI
                 }
                 if (editType != QuotaEditType.none)
                 {
-                    bool own = QuotaLockActive(found) && found.LockUserId == runtimeData.AgentId;
+                    bool own = QuotaLockActive(found) && found.LockToken == token;
                     if (found.LockToken != null && !own)
                         return ResultCode.ObjectLocked;
                     if (editType == QuotaEditType.structure && !own)
@@ -90,50 +83,30 @@ namespace CcaAPI
             return ResultCode.OK;
         }
 
-        /// <summary>
-        /// Reads the task file in chunks like DownloadTask and sets it on the quota object, which rebuilds the tree.
-        /// </summary>
         private ResultCode LoadQuotaSurvey(string token, QuotaObject quotaObject)
         {
-            checkThread();
+            string dataToken = _FileCache.GetDataToken("", true);
             quotaObject.SurveyRequestPending = true;
             try
             {
-                using (MemoryStream file = new MemoryStream())
-                {
-                    long size = 1;
-                    while (file.Length < size)
-                    {
-                        SocketRequest req = new SocketRequest(SocketName.REQTSK)
-                        {
-                            Args = new[] { token, quotaObject.SurveyId.ToString(), file.Length.ToString(), (1024 * 1000).ToString() },
-                            CommandType = CommandType.SendAndReceive
-                        };
-                        ResultCode result = SendQuery(req);
-                        if (result != ResultCode.OK)
-                            return result;
-                        if (req.Bytes == null || req.Bytes.Length == 0)
-                            return ResultCode.InconsistentObject;
-                        long checksum;
-                        long.TryParse(req.Answer[5], out checksum);
-                        if (new Crc32().ComputeHash(req.Bytes) != checksum)
-                            return ResultCode.ReceivedExceededChunkSize;
-                        long.TryParse(req.Answer[3], out size);
-                        file.Write(req.Bytes, 0, req.Bytes.Length);
-                    }
-                    quotaObject.Survey = file.ToArray();
-                }
+                byte[] file = null;
+                string message = "";
+                int progress = 0;
+                ResultCode result = DownloadTask(token, quotaObject.SurveyId, dataToken);
+                if (result == ResultCode.OK)
+                    result = _FileCache.DownloadFileFromCache(dataToken, ref file, ref message, ref progress);
+                if (result != ResultCode.OK)
+                    return result;
+                quotaObject.Survey = file;
                 return quotaObject.Quota != null ? ResultCode.OK : ResultCode.InconsistentObject;
             }
             finally
             {
                 quotaObject.SurveyRequestPending = false;
+                _FileCache.RemoveCachedObject(dataToken);
             }
         }
 
-        /// <summary>
-        /// The server changed the task file (pushed QUOUPD: task id): a survey task in memory is read again.
-        /// </summary>
         private void OnQuotaUpdated(string[] answer)
         {
             long taskId = long.Parse(answer[2]);
@@ -155,10 +128,7 @@ namespace CcaAPI
         private IEnumerable<QuotaObject> QuotaObjects()
         {
             lock (_objectsLock)
-            {
-                MemoryObject memoryObject = _objects.SingleOrDefault(o => o.ObjectType == typeof(QuotaObject));
-                return memoryObject == null ? new List<QuotaObject>() : memoryObject.Objects.Cast<QuotaObject>().ToList();
-            }
+                return _objects.Where(o => o.ObjectType == typeof(QuotaObject)).SelectMany(o => o.Objects).Cast<QuotaObject>().ToList();
         }
 
         /// <summary>
@@ -174,25 +144,18 @@ namespace CcaAPI
             }
         }
 
-        /// <summary>
-        /// Clears the lock and drops the edits not saved; true when there were some.
-        /// </summary>
-        private static bool ReleaseQuotaLock(QuotaObject quotaObject)
+        private static void ReleaseQuotaLock(QuotaObject quotaObject)
         {
             quotaObject.LockToken = null;
             quotaObject.LockUserId = 0;
-            if (!quotaObject.Modified)
-                return false;
+            if (quotaObject.Modified)
+                quotaObject.Quota = new QuotaTree(quotaObject.Survey);
             quotaObject.Modified = false;
-            quotaObject.Quota = new QuotaTree(quotaObject.Survey);
-            return true;
         }
 
-        /// <summary>
-        /// Checks that the caller may view the survey (and update it for edits), then gives its quota object.
-        /// </summary>
-        private ResultCode OpenQuota(string token, long taskId, QuotaEditType editType, int quotaToken, out QuotaObject quotaObject, bool edit = false, bool load = true)
+        private ResultCode OpenQuota(string token, long taskId, QuotaEditType editType, int quotaToken, out QuotaObject quotaObject, bool load = true)
         {
+            checkThread();
             quotaObject = null;
             var runtimeData = GetAuthenticationRuntimeData(token);
             if (runtimeData == null)
@@ -200,14 +163,14 @@ namespace CcaAPI
             var supRestriction = GetSupervisorRestriction(runtimeData.RestrictionId);
             if (supRestriction == null || !supRestriction.IsAllow(SupervisorRestriction.Option.View, CcaObjectType.Survey, taskId))
                 return ResultCode.WebServiceAccessDenied;
-            if ((edit || editType != QuotaEditType.none) && !supRestriction.IsAllow(SupervisorRestriction.Option.UpdateTask, CcaObjectType.Survey, taskId))
+            if (editType != QuotaEditType.none && !supRestriction.IsAllow(SupervisorRestriction.Option.UpdateTask, CcaObjectType.Survey, taskId))
                 return ResultCode.WebServiceAccessNoRightToCommand;
             return GetQuotaFactory(token, taskId, out quotaObject, editType, quotaToken, load);
         }
 
         /// <summary>
-        /// Runs an edit on the quota object under its lock rules; a successful one sets Modified to modifies and is
-        /// sent to the subscribers.
+        /// Runs an edit or a server request on the node quotaToken under the lock rules of editType. A successful edit
+        /// that modifies sets Modified; one that modifies or replaced the tree is sent to the subscribers.
         /// </summary>
         private ResultCode EditQuota(string token, long taskId, QuotaEditType editType, int quotaToken, Func<QuotaObject, QuotaTreeNode, ResultCode> edit, bool modifies = true)
         {
@@ -217,14 +180,16 @@ namespace CcaAPI
                 ResultCode result = OpenQuota(token, taskId, editType, quotaToken, out quotaObject);
                 if (result != ResultCode.OK)
                     return result;
+                QuotaTree tree;
                 lock (quotaObject)
                 {
-                    QuotaTreeNode node = quotaObject.Quota.Find(quotaToken);
+                    tree = quotaObject.Quota;
+                    QuotaTreeNode node = tree.Find(quotaToken);
                     result = node == null ? ResultCode.NotFound : edit(quotaObject, node);
-                    if (result == ResultCode.OK)
-                        quotaObject.Modified = modifies;
+                    if (result == ResultCode.OK && modifies)
+                        quotaObject.Modified = true;
                 }
-                if (result == ResultCode.OK)
+                if (result == ResultCode.OK && (modifies || quotaObject.Quota != tree))
                     NotifyQuotaUpdate(quotaObject);
                 return result;
             }
@@ -246,10 +211,6 @@ namespace CcaAPI
             return new FaultException<Models.Fault>(new Models.Fault(((int)result).ToString(), result.ToString(), ""), result.ToString());
         }
 
-        #endregion quota objects
-
-        #region ICcaQuota reading and locking
-
         public ResultCode GetQuota(string token, long taskId, int langId, ref Models.Quota quota)
         {
             QuotaObject quotaObject;
@@ -261,9 +222,6 @@ namespace CcaAPI
             return ResultCode.OK;
         }
 
-        /// <summary>
-        /// The quota locks held on survey tasks that the caller may view.
-        /// </summary>
         public ResultCode GetQuotaLocks(string token, ref QuotaLock[] locks)
         {
             var runtimeData = GetAuthenticationRuntimeData(token);
@@ -279,13 +237,10 @@ namespace CcaAPI
             return ResultCode.OK;
         }
 
-        /// <summary>
-        /// The id of the user holding the quota lock of a survey task, 0 when it is not locked or not in memory.
-        /// </summary>
         public long GetQuotaLock(string token, long taskId)
         {
             QuotaObject quotaObject;
-            ResultCode result = OpenQuota(token, taskId, QuotaEditType.none, 0, out quotaObject, load: false);
+            ResultCode result = OpenQuota(token, taskId, QuotaEditType.none, 0, out quotaObject, false);
             if (result == ResultCode.NotFound)
                 return 0;
             if (result != ResultCode.OK)
@@ -294,62 +249,38 @@ namespace CcaAPI
                 return QuotaLockActive(quotaObject) ? quotaObject.LockUserId : 0;
         }
 
-        /// <summary>
-        /// Takes or releases the caller's edit lock; releasing drops the edits not saved.
-        /// </summary>
         public ResultCode DoLock(string token, long taskId, bool doLock)
         {
-            try
+            return EditQuota(token, taskId, QuotaEditType.values, 0, (quotaObject, root) =>
             {
-                QuotaObject quotaObject;
-                ResultCode result = OpenQuota(token, taskId, QuotaEditType.none, 0, out quotaObject, true);
-                if (result != ResultCode.OK)
-                    return result;
-                long userId = GetAuthenticationRuntimeData(token).AgentId;
-                bool dropped = false;
-                lock (quotaObject)
+                bool locked = QuotaLockActive(quotaObject);
+                if (locked && quotaObject.LockToken != token)
+                    return ResultCode.ObjectLocked;
+                if (doLock)
                 {
-                    bool locked = QuotaLockActive(quotaObject);
-                    if (locked && quotaObject.LockUserId != userId)
-                        return ResultCode.ObjectLocked;
-                    if (doLock)
-                    {
-                        quotaObject.LockToken = token;
-                        quotaObject.LockUserId = userId;
-                        if (!locked)
-                            quotaObject.LockedAt = DateTime.Now;
-                    }
-                    else if (locked)
-                        dropped = ReleaseQuotaLock(quotaObject);
+                    quotaObject.LockToken = token;
+                    quotaObject.LockUserId = GetAuthenticationRuntimeData(token).AgentId;
+                    if (!locked)
+                        quotaObject.LockedAt = DateTime.Now;
                 }
-                if (dropped)
-                    NotifyQuotaUpdate(quotaObject);
+                else if (locked)
+                    ReleaseQuotaLock(quotaObject);
                 return ResultCode.OK;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            }, false);
         }
 
-        /// <summary>
-        /// Drops the edits not saved and rebuilds the tree from the task file in memory.
-        /// </summary>
         public ResultCode RevertQuota(string token, long taskId)
         {
             return EditQuota(token, taskId, QuotaEditType.values, 0, (quotaObject, root) =>
             {
                 quotaObject.Quota = new QuotaTree(quotaObject.Survey);
+                quotaObject.Modified = false;
                 return ResultCode.OK;
             }, false);
         }
 
-        /// <summary>
-        /// Sends the tree to the server (SAVQUO with the &lt;Quota&gt; element as payload) and reads the task file again.
-        /// </summary>
         public ResultCode SaveQuota(string token, long taskId)
         {
-            checkThread();
             return EditQuota(token, taskId, QuotaEditType.values, 0, (quotaObject, root) =>
             {
                 byte[] data = Encoding.UTF8.GetBytes(quotaObject.Quota.ToXml());
@@ -368,13 +299,6 @@ namespace CcaAPI
             }, false);
         }
 
-        #endregion ICcaQuota reading and locking
-
-        #region ICcaQuota editing
-
-        /// <summary>
-        /// Sets targets, and the bounds of range nodes; all changes or none are applied.
-        /// </summary>
         public ResultCode SetQuotaValues(string token, long taskId, List<QuotaValues> changes)
         {
             return EditQuota(token, taskId, QuotaEditType.values, 0, (quotaObject, root) =>
@@ -395,9 +319,6 @@ namespace CcaAPI
             });
         }
 
-        /// <summary>
-        /// Adds a range below the node of a numeric question.
-        /// </summary>
         public ResultCode AddRange(string token, long taskId, int parentQuotaToken, double min, double max, ref int newQuotaToken)
         {
             return AddQuotaNode(token, taskId, parentQuotaToken, QuotaNodeType.Range, ref newQuotaToken, node =>
@@ -407,9 +328,6 @@ namespace CcaAPI
             });
         }
 
-        /// <summary>
-        /// Adds an empty named group below the node of a closed question; MoveResponses fills it.
-        /// </summary>
         public ResultCode AddGroup(string token, long taskId, int parentQuotaToken, string name, ref int newQuotaToken)
         {
             return AddQuotaNode(token, taskId, parentQuotaToken, QuotaNodeType.Group, ref newQuotaToken, node => node.Name = name);
@@ -462,10 +380,6 @@ namespace CcaAPI
             return result;
         }
 
-        /// <summary>
-        /// Adds nodes of closed or numeric questions below a node that is not a question node, with a node per response
-        /// of a closed question; a question already above or beside is refused. All or none are added.
-        /// </summary>
         public ResultCode AddQuestions(string token, long taskId, int parentQuotaToken, List<int> questionIds, ref List<int> newQuotaTokens)
         {
             List<int> added = new List<int>();
@@ -502,9 +416,6 @@ namespace CcaAPI
             return RemoveQuotaNodes(token, taskId, new[] { quotaToken });
         }
 
-        /// <summary>
-        /// Removes nodes with everything below them; all or none are removed.
-        /// </summary>
         public ResultCode RemoveQuotaNodes(string token, long taskId, IEnumerable<int> quotaTokens)
         {
             return EditQuota(token, taskId, QuotaEditType.structure, 0, (quotaObject, root) =>
@@ -519,43 +430,27 @@ namespace CcaAPI
             });
         }
 
-        /// <summary>
-        /// Checks the tree in memory: ranges whose minimum is above their maximum, and nodes whose children's targets add
-        /// up to more than their own target (for a question node without one, the target of the node it splits).
-        /// True when nothing was found.
-        /// </summary>
         public bool QuotaVerify(string token, long taskId, ref Dictionary<int, List<QuotaIssue>> QuotaIssuesPerTokenFound)
         {
             QuotaObject quotaObject;
             ResultCode result = OpenQuota(token, taskId, QuotaEditType.none, 0, out quotaObject);
             if (result != ResultCode.OK)
                 throw QuotaFault(result);
-            Dictionary<int, List<QuotaIssue>> issues = new Dictionary<int, List<QuotaIssue>>();
-            Action<QuotaTreeNode, QuotaIssueType, string> add = (node, type, message) =>
-            {
-                if (!issues.ContainsKey(node.Token))
-                    issues[node.Token] = new List<QuotaIssue>();
-                issues[node.Token].Add(new QuotaIssue() { Type = type, Message = message });
-            };
             lock (quotaObject)
-            {
-                foreach (QuotaTreeNode node in quotaObject.Quota.Root.Descendants())
-                {
-                    if (node.Type == QuotaNodeType.Range && node.Minimum > node.Maximum)
-                        add(node, QuotaIssueType.RangeMinimumAboveMaximum, "Minimum " + node.Minimum + " is above maximum " + node.Maximum);
-                    int? limit = node.Type == QuotaNodeType.Question ? node.Target ?? node.Parent.Target : node.Type == QuotaNodeType.Group ? node.Target : null;
-                    int sum = node.Children.Sum(c => c.Target ?? 0);
-                    if (sum > limit)
-                        add(node, QuotaIssueType.ChildrenTargetsExceedParent, "Targets below add up to " + sum + ", above the target " + limit);
-                }
-            }
-            QuotaIssuesPerTokenFound = issues;
-            return issues.Count == 0;
+                QuotaIssuesPerTokenFound = quotaObject.Quota.Root.Descendants().Select(node => new { node.Token, Issues = QuotaIssues(node).ToList() })
+                    .Where(n => n.Issues.Count > 0).ToDictionary(n => n.Token, n => n.Issues);
+            return QuotaIssuesPerTokenFound.Count == 0;
         }
 
-        #endregion ICcaQuota editing
-
-        #region ICcaQuota availability and allocation
+        private static IEnumerable<QuotaIssue> QuotaIssues(QuotaTreeNode node)
+        {
+            if (node.Type == QuotaNodeType.Range && node.Minimum > node.Maximum)
+                yield return new QuotaIssue() { Type = QuotaIssueType.RangeMinimumAboveMaximum, Message = "Minimum " + node.Minimum + " is above maximum " + node.Maximum };
+            int? limit = node.Type == QuotaNodeType.Question ? node.Target ?? node.Parent.Target : node.Type == QuotaNodeType.Group ? node.Target : null;
+            int sum = node.Children.Sum(c => c.Target ?? 0);
+            if (sum > limit)
+                yield return new QuotaIssue() { Type = QuotaIssueType.ChildrenTargetsExceedParent, Message = "Targets below add up to " + sum + ", above the target " + limit };
+        }
 
         /// <summary>
         /// Per quota node, the contacts of a calling list in a contact mode (QUOAVL): records of three little-endian
@@ -563,28 +458,13 @@ namespace CcaAPI
         /// </summary>
         public ResultCode GetAvailabilityRaw(string token, long taskId, long listId, ContactMode cm, ref byte[] availability)
         {
-            checkThread();
-            try
-            {
-                QuotaObject quotaObject;
-                ResultCode result = OpenQuota(token, taskId, QuotaEditType.none, 0, out quotaObject);
-                if (result != ResultCode.OK)
-                    return result;
-                SocketRequest req = new SocketRequest("QUOAVL") { Args = new string[] { token, taskId.ToString(), listId.ToString(), ((int)cm).ToString() } };
-                result = SendQuery(req);
-                if (result == ResultCode.OK)
-                    availability = req.Bytes ?? new byte[0];
-                return result;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            SocketRequest req = new SocketRequest("QUOAVL") { Args = new string[] { token, taskId.ToString(), listId.ToString(), ((int)cm).ToString() } };
+            ResultCode result = EditQuota(token, taskId, QuotaEditType.none, 0, (quotaObject, root) => SendQuery(req), false);
+            if (result == ResultCode.OK)
+                availability = req.Bytes ?? new byte[0];
+            return result;
         }
 
-        /// <summary>
-        /// GetAvailabilityRaw by quota token, with the completes each node with a target still needs.
-        /// </summary>
         public ResultCode GetAvailability(string token, long taskId, long listId, ContactMode cm, ref Dictionary<int, QuotaAvailabilityDetails> availability)
         {
             byte[] raw = null;
@@ -592,13 +472,13 @@ namespace CcaAPI
             QuotaObject quotaObject;
             if (result != ResultCode.OK || (result = GetQuotaFactory(token, taskId, out quotaObject, QuotaEditType.none, 0, true)) != ResultCode.OK)
                 return result;
-            Dictionary<int, QuotaAvailabilityDetails> details = new Dictionary<int, QuotaAvailabilityDetails>();
+            availability = new Dictionary<int, QuotaAvailabilityDetails>();
             lock (quotaObject)
             {
                 for (int i = 0; i + 12 <= raw.Length; i += 12)
                 {
                     QuotaTreeNode node = quotaObject.Quota.Find(BitConverter.ToInt32(raw, i));
-                    details[BitConverter.ToInt32(raw, i)] = new QuotaAvailabilityDetails()
+                    availability[BitConverter.ToInt32(raw, i)] = new QuotaAvailabilityDetails()
                     {
                         Total = BitConverter.ToInt32(raw, i + 4),
                         Available = BitConverter.ToInt32(raw, i + 8),
@@ -606,7 +486,6 @@ namespace CcaAPI
                     };
                 }
             }
-            availability = details;
             return ResultCode.OK;
         }
 
@@ -640,30 +519,14 @@ namespace CcaAPI
             return SetQuotaAllocation(token, taskId, quotaToken, ContactMode.Face, agentId, allocation);
         }
 
-        /// <summary>
-        /// The allocations of a quota node per web broker or face-to-face agent (QUOALG, agentId 0 for all): Answer[2]
-        /// lists agentId:target:observed, comma-separated.
-        /// </summary>
         private ResultCode GetQuotaAllocations(string token, long taskId, int quotaToken, ContactMode mode, int agentId, ref Dictionary<int, QuotaAllocationObject> allocation)
         {
-            checkThread();
-            try
-            {
-                QuotaObject quotaObject;
-                ResultCode result = OpenQuota(token, taskId, QuotaEditType.none, quotaToken, out quotaObject);
-                if (result != ResultCode.OK)
-                    return result;
-                SocketRequest req = new SocketRequest("QUOALG") { Args = new string[] { token, taskId.ToString(), quotaToken.ToString(), ((int)mode).ToString(), agentId.ToString() } };
-                result = SendQuery(req);
-                if (result == ResultCode.OK)
-                    allocation = req.Answer[2].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Split(':'))
-                        .ToDictionary(f => int.Parse(f[0]), f => new QuotaAllocationObject() { Target = int.Parse(f[1]), Observed = int.Parse(f[2]) });
-                return result;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            SocketRequest req = new SocketRequest("QUOALG") { Args = new string[] { token, taskId.ToString(), quotaToken.ToString(), ((int)mode).ToString(), agentId.ToString() } };
+            ResultCode result = EditQuota(token, taskId, QuotaEditType.none, quotaToken, (quotaObject, node) => SendQuery(req), false);
+            if (result == ResultCode.OK)
+                allocation = req.Answer[2].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Split(':'))
+                    .ToDictionary(f => int.Parse(f[0]), f => new QuotaAllocationObject() { Target = int.Parse(f[1]), Observed = int.Parse(f[2]) });
+            return result;
         }
 
         private ResultCode GetQuotaAllocation(string token, long taskId, int quotaToken, ContactMode mode, int agentId, ref QuotaAllocationObject allocation)
@@ -675,36 +538,17 @@ namespace CcaAPI
             return result;
         }
 
-        /// <summary>
-        /// Gives a web broker or face-to-face agent a target on a quota node (QUOALS); refused while another user holds the lock.
-        /// </summary>
         private ResultCode SetQuotaAllocation(string token, long taskId, int quotaToken, ContactMode mode, int agentId, QuotaAllocationObject allocation)
         {
-            checkThread();
-            try
+            if (allocation == null || allocation.Target < 0 || agentId <= 0)
+                return ResultCode.InvalidParameter;
+            SocketRequest req = new SocketRequest("QUOALS")
             {
-                if (allocation == null || allocation.Target < 0 || agentId <= 0)
-                    return ResultCode.InvalidParameter;
-                QuotaObject quotaObject;
-                ResultCode result = OpenQuota(token, taskId, QuotaEditType.values, quotaToken, out quotaObject);
-                if (result != ResultCode.OK)
-                    return result;
-                SocketRequest req = new SocketRequest("QUOALS") { Args = new string[] { token, taskId.ToString(), quotaToken.ToString(), ((int)mode).ToString(), agentId.ToString(), allocation.Target.ToString() } };
-                return SendQuery(req);
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+                Args = new string[] { token, taskId.ToString(), quotaToken.ToString(), ((int)mode).ToString(), agentId.ToString(), allocation.Target.ToString() }
+            };
+            return EditQuota(token, taskId, QuotaEditType.values, quotaToken, (quotaObject, node) => SendQuery(req), false);
         }
 
-        #endregion ICcaQuota availability and allocation
-
-        #region ICcaQuota notifications
-
-        /// <summary>
-        /// Sends the quota of a survey, with captions in languageId, to the duplex caller whenever it changes in memory.
-        /// </summary>
         public ResultCode SubscribeToQuotaUpdateNotifications(string token, string connectionId, string subscriptionId, long surveyId, int languageId)
         {
             QuotaObject quotaObject;
@@ -721,19 +565,19 @@ namespace CcaAPI
             }
             if (callback == null)
                 return ResultCode.InvalidAction;
-            AuthenticationRuntimeData authenticationData = GetAuthenticationRuntimeData(token);
-            lock (authenticationData.Subscriptions)
+            List<Subscription> subscriptions = GetAuthenticationRuntimeData(token).Subscriptions;
+            lock (subscriptions)
             {
-                QuotaUpdateSubscription subscription = authenticationData.Subscriptions.OfType<QuotaUpdateSubscription>().SingleOrDefault(s => s.ConnectionId == connectionId && s.Id == subscriptionId);
-                if (subscription == null)
+                subscriptions.RemoveAll(s => s is QuotaUpdateSubscription && s.ConnectionId == connectionId && s.Id == subscriptionId);
+                subscriptions.Add(new QuotaUpdateSubscription()
                 {
-                    subscription = new QuotaUpdateSubscription() { ConnectionId = connectionId, Id = subscriptionId };
-                    authenticationData.Subscriptions.Add(subscription);
-                }
-                subscription.ConnectionValid = true;
-                subscription.ObjectsCallbackProxy = callback;
-                subscription.SurveyId = surveyId;
-                subscription.LanguageId = languageId;
+                    ConnectionId = connectionId,
+                    Id = subscriptionId,
+                    ConnectionValid = true,
+                    ObjectsCallbackProxy = callback,
+                    SurveyId = surveyId,
+                    LanguageId = languageId
+                });
             }
             return ResultCode.OK;
         }
@@ -744,19 +588,11 @@ namespace CcaAPI
             if (authenticationData == null)
                 return ResultCode.AuthenticateFailed_InvalidToken;
             lock (authenticationData.Subscriptions)
-            {
-                QuotaUpdateSubscription subscription = authenticationData.Subscriptions.OfType<QuotaUpdateSubscription>().SingleOrDefault(s => s.ConnectionId == connectionId && s.Id == subscriptionId);
-                if (subscription == null)
-                    return ResultCode.NotFound;
-                subscription.ConnectionValid = false;
-                authenticationData.Subscriptions.Remove(subscription);
-            }
-            return ResultCode.OK;
+                return authenticationData.Subscriptions.RemoveAll(s => s is QuotaUpdateSubscription && s.ConnectionId == connectionId && s.Id == subscriptionId) == 0 ? ResultCode.NotFound : ResultCode.OK;
         }
 
         /// <summary>
-        /// Sends the quota of a survey as JSON to its subscribers, as object event "QuotaUpdate" of the Survey. The
-        /// subscriptions are collected first, so no quota object is locked while the sessions are.
+        /// The subscriptions are collected first, so no quota object is locked while the sessions are.
         /// </summary>
         private void NotifyQuotaUpdate(QuotaObject quotaObject)
         {
@@ -778,18 +614,12 @@ namespace CcaAPI
                     {
                         subscription.ObjectsCallbackProxy.NotifyObjectEvent(subscription.ConnectionId, subscription.Id, CcaObjectType.Survey, quotaObject.SurveyId, "QuotaUpdate", quota);
                     }
-                    catch (CommunicationException)
-                    {
-                        subscription.ConnectionValid = false;
-                    }
-                    catch (TimeoutException)
+                    catch (Exception e) when (e is CommunicationException || e is TimeoutException)
                     {
                         subscription.ConnectionValid = false;
                     }
                 }
             }
         }
-
-        #endregion ICcaQuota notifications
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ServiceModel;
 using CcaAPI.Models;
 using ContactCenter;
 using ContactCenter.Enums;
@@ -12,9 +11,6 @@ namespace CcaAPI
     {
         #region Report
 
-        /// <summary>
-        /// Gets a list of reports
-        /// </summary>
         public ResultCode GetReports(string token, long[] ids, string[] properties, ReportSettings settings, ref List<Report> objLst)
         {
             return GetTypedObjects(token, ids, properties, settings, ref objLst);
@@ -28,9 +24,6 @@ namespace CcaAPI
             return SetObject(token, obj, props, ref objid, dataToken);
         }
 
-        /// <summary>
-        /// Deletes a report
-        /// </summary>
         public ResultCode DeleteReport(string token, long id)
         {
             return DeleteTypedObject<Report>(token, id);
@@ -48,16 +41,7 @@ namespace CcaAPI
 
         public ResultCode StopReport(string token, long qid)
         {
-            checkThread();
-            try
-            {
-                SocketRequest req = new SocketRequest("REPSTP") { Args = new string[] { token, qid.ToString() }, ParameterCount = new int[] { 2 } };
-                return SendQuery(req);
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            return SendCommand("REPSTP", token, qid.ToString());
         }
 
         /// <summary>
@@ -65,18 +49,10 @@ namespace CcaAPI
         /// </summary>
         public string DownloadReport(string token, string path)
         {
-            checkThread();
-            try
-            {
-                SocketRequest req = new SocketRequest("REPDWN") { Args = new string[] { token, path }, ParameterCount = new int[] { 2 } };
-                if (SendQuery(req) != ResultCode.OK || req.Bytes == null)
-                    return null;
-                return Convert.ToBase64String(req.Bytes);
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            SocketRequest req;
+            if (SendCommand("REPDWN", out req, token, path) != ResultCode.OK || req.Bytes == null)
+                return null;
+            return Convert.ToBase64String(req.Bytes);
         }
 
         #endregion
@@ -85,19 +61,11 @@ namespace CcaAPI
 
         public ResultCode GetObjectReports(string token, short objectType, long objectId, ref List<ObjectReport> objLst)
         {
-            checkThread();
-            try
-            {
-                SocketRequest req = new SocketRequest("REPOBJ") { Args = new string[] { token, objectType.ToString(), objectId.ToString() }, ParameterCount = new int[] { 3 } };
-                ResultCode res = SendQuery(req);
-                if (res == ResultCode.OK)
-                    objLst = CcaObjectSerializer.DeserializeObjects<ObjectReport>(req.Answer[2], "ObjectReports");
-                return res;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            string[] answer;
+            ResultCode res = SendCommand("REPOBJ", out answer, token, objectType.ToString(), objectId.ToString());
+            if (res == ResultCode.OK)
+                objLst = CcaObjectSerializer.DeserializeObjects<ObjectReport>(answer[2], "ObjectReports");
+            return res;
         }
 
         public ResultCode GetObjectReportParameters(string token, long objectId, short objectType, long reportId, ref List<ReportParameter> parLst)
@@ -115,19 +83,11 @@ namespace CcaAPI
         /// </summary>
         private ResultCode QueryReportParameters(string token, short objectType, long objectId, long reportId, ref List<ReportParameter> parLst)
         {
-            checkThread();
-            try
-            {
-                SocketRequest req = new SocketRequest("REPPRM") { Args = new string[] { token, reportId.ToString(), objectType.ToString(), objectId.ToString() }, ParameterCount = new int[] { 4 } };
-                ResultCode res = SendQuery(req);
-                if (res == ResultCode.OK)
-                    parLst = CcaObjectSerializer.DeserializeObjects<ReportParameter>(req.Answer[2], "ReportParameters");
-                return res;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            string[] answer;
+            ResultCode res = SendCommand("REPPRM", out answer, token, reportId.ToString(), objectType.ToString(), objectId.ToString());
+            if (res == ResultCode.OK)
+                parLst = CcaObjectSerializer.DeserializeObjects<ReportParameter>(answer[2], "ReportParameters");
+            return res;
         }
 
         /// <summary>
@@ -136,30 +96,18 @@ namespace CcaAPI
         /// </summary>
         private ResultCode StartReport(string token, short objectType, long objectId, long reportId, List<ReportParameterValue> prms, ReportOutputType output, ref long qid)
         {
-            checkThread();
-            try
-            {
-                PropertyList values = new PropertyList();
-                if (prms != null)
-                    foreach (ReportParameterValue prm in prms)
-                        values[prm.Name] = prm.Value;
-                SocketRequest req = new SocketRequest("REPRUN")
-                {
-                    Args = new string[] { token, reportId.ToString(), objectType.ToString(), objectId.ToString(), ((int)output).ToString(), values.ToString() },
-                    ParameterCount = new int[] { 6 }
-                };
-                ResultCode res = SendQuery(req);
-                if (res != ResultCode.OK)
-                    return res;
-                if (!long.TryParse(req.Answer[2], out long id))
-                    return ResultCode.ReportNotRun;
-                qid = id;
+            PropertyList values = new PropertyList();
+            if (prms != null)
+                foreach (ReportParameterValue prm in prms)
+                    values[prm.Name] = prm.Value;
+            string[] answer;
+            ResultCode res = SendCommand("REPRUN", out answer, token, reportId.ToString(), objectType.ToString(), objectId.ToString(), ((int)output).ToString(), values.ToString());
+            if (res != ResultCode.OK)
                 return res;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            if (!long.TryParse(answer[2], out long id))
+                return ResultCode.ReportNotRun;
+            qid = id;
+            return res;
         }
 
         #endregion

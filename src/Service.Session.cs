@@ -17,15 +17,8 @@ namespace CcaAPI
 
         public ResultCode GetSocketStatus(ref SocketState status)
         {
-            try
-            {
-                status = !_sckHndl.Connected ? SocketState.Disconnected : _ready ? SocketState.Ready : SocketState.Connected;
-                return ResultCode.OK;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            status = !_sckHndl.Connected ? SocketState.Disconnected : _ready ? SocketState.Ready : SocketState.Connected;
+            return ResultCode.OK;
         }
 
         /// <summary>
@@ -37,9 +30,6 @@ namespace CcaAPI
             Initialize(null);
         }
 
-        /// <summary>
-        /// The address the caller's request came from.
-        /// </summary>
         public string GetIPAddress()
         {
             OperationContext context = OperationContext.Current;
@@ -71,12 +61,11 @@ namespace CcaAPI
         /// </summary>
         public Dictionary<string, string> GetLanguage(string langid)
         {
-            checkThread();
-            SocketRequest req = new SocketRequest("GETLNG") { Args = new[] { langid }, ParameterCount = new[] { 3 } };
+            string[] answer;
             Dictionary<string, string> texts = new Dictionary<string, string>();
-            if (SendQuery(req) != ResultCode.OK)
+            if (SendCommand("GETLNG", out answer, langid) != ResultCode.OK)
                 return texts;
-            foreach (string line in req.Answer[2].Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string line in answer[2].Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int split = line.IndexOf('=');
                 if (split > 0)
@@ -95,9 +84,6 @@ namespace CcaAPI
             return _serviceConfig;
         }
 
-        /// <summary>
-        /// The id the server gave this service when it signed in.
-        /// </summary>
         public string GetServiceId()
         {
             return _serviceId;
@@ -105,11 +91,10 @@ namespace CcaAPI
 
         public ResultCode GetServerTime(ref string time)
         {
-            checkThread();
-            SocketRequest req = new SocketRequest("SRVTIM") { Args = new[] { _sckHndl.ServiceToken }, ParameterCount = new[] { 3 } };
-            ResultCode res = SendQuery(req);
+            string[] answer;
+            ResultCode res = SendCommand("SRVTIM", out answer, _sckHndl.ServiceToken);
             if (res == ResultCode.OK)
-                time = req.Answer[2];
+                time = answer[2];
             return res;
         }
 
@@ -169,40 +154,24 @@ namespace CcaAPI
 
         public ResultCode LogIn(long agentId, string password, string module, ref string token)
         {
-            checkThread();
-            try
-            {
-                SocketRequest req = new SocketRequest("AGTLOG") { Args = new[] { agentId.ToString(), password, module }, ParameterCount = new[] { 3 } };
-                ResultCode res = SendQuery(req);
-                if (res == ResultCode.OK)
-                    token = req.Answer[2];
-                return res;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            string[] answer;
+            ResultCode res = SendCommand("AGTLOG", out answer, agentId.ToString(), password, module);
+            if (res == ResultCode.OK)
+                token = answer[2];
+            return res;
         }
 
         public ResultCode UserLogIn(string username, string password, string module, ref string token, ref long remainingSeconds, ref Agent agent)
         {
-            checkThread();
-            try
+            string[] answer;
+            ResultCode res = SendCommand("USRLOG", out answer, username, password, module);
+            if (res == ResultCode.OK)
             {
-                SocketRequest req = new SocketRequest("USRLOG") { Args = new[] { username, password, module }, ParameterCount = new[] { 5 } };
-                ResultCode res = SendQuery(req);
-                if (res == ResultCode.OK)
-                {
-                    token = req.Answer[2];
-                    remainingSeconds = long.Parse(req.Answer[3]);
-                    agent = FindAgent(req.Answer[4]);
-                }
-                return res;
+                token = answer[2];
+                remainingSeconds = long.Parse(answer[3]);
+                agent = FindAgent(answer[4]);
             }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            return res;
         }
 
         /// <summary>
@@ -210,46 +179,29 @@ namespace CcaAPI
         /// </summary>
         public ResultCode CreateSession(string token, bool allowKeepAlive, ref string newToken, ref long remainingSeconds, ref Agent agent)
         {
-            checkThread();
-            try
+            string[] answer;
+            ResultCode res = SendCommand("SESNEW", out answer, token, allowKeepAlive ? "1" : "0");
+            if (res == ResultCode.OK)
             {
-                SocketRequest req = new SocketRequest("SESNEW") { Args = new[] { token, allowKeepAlive ? "1" : "0" }, ParameterCount = new[] { 5 } };
-                ResultCode res = SendQuery(req);
-                if (res == ResultCode.OK)
-                {
-                    newToken = req.Answer[2];
-                    remainingSeconds = long.Parse(req.Answer[3]);
-                    agent = FindAgent(req.Answer[4]);
-                }
-                return res;
+                newToken = answer[2];
+                remainingSeconds = long.Parse(answer[3]);
+                agent = FindAgent(answer[4]);
             }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            return res;
         }
 
         public ResultCode GetRemainingSession(string token, ref long seconds)
         {
-            checkThread();
-            try
-            {
-                SocketRequest req = new SocketRequest("SESREM") { Args = new[] { token }, ParameterCount = new[] { 3 } };
-                ResultCode res = SendQuery(req);
-                if (res == ResultCode.OK)
-                    seconds = long.Parse(req.Answer[2]);
-                return res;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            string[] answer;
+            ResultCode res = SendCommand("SESREM", out answer, token);
+            if (res == ResultCode.OK)
+                seconds = long.Parse(answer[2]);
+            return res;
         }
 
         public ResultCode KeepAlive(string token)
         {
-            checkThread();
-            ResultCode res = SendQuery(new SocketRequest("KEEPAL") { Args = new[] { token }, ParameterCount = new[] { 2 } });
+            ResultCode res = SendCommand("KEEPAL", token);
             if (res == ResultCode.OK)
             {
                 lock (_authenticationRuntimeData)
@@ -283,9 +235,6 @@ namespace CcaAPI
             return res;
         }
 
-        /// <summary>
-        /// Forgets the token here and on the server.
-        /// </summary>
         private void DropToken(string token)
         {
             lock (_authenticationRuntimeData)
@@ -296,8 +245,7 @@ namespace CcaAPI
 
         public ResultCode LogOut(string token)
         {
-            checkThread();
-            ResultCode res = SendQuery(new SocketRequest("LOGOUT") { Args = new[] { token }, ParameterCount = new[] { 2 } });
+            ResultCode res = SendCommand("LOGOUT", token);
             if (res == ResultCode.OK)
                 DropToken(token);
             return res;
@@ -312,43 +260,27 @@ namespace CcaAPI
         /// </summary>
         public ResultCode SetAuthenticationToken(string token, ref AuthenticationToken newToken)
         {
-            checkThread();
-            try
+            string[] answer;
+            ResultCode res = SendCommand("SETAUT", out answer, token, CcaObjectSerializer.SerializeObject(newToken));
+            if (res == ResultCode.OK)
             {
-                SocketRequest req = new SocketRequest("SETAUT") { Args = new[] { token, CcaObjectSerializer.SerializeObject(newToken) }, ParameterCount = new[] { 3 } };
-                ResultCode res = SendQuery(req);
-                if (res == ResultCode.OK)
+                newToken = CcaObjectSerializer.DeserializeObject<AuthenticationToken>(answer[2]);
+                string changed = newToken.Token;
+                lock (_authenticationRuntimeData)
                 {
-                    newToken = CcaObjectSerializer.DeserializeObject<AuthenticationToken>(req.Answer[2]);
-                    string changed = newToken.Token;
-                    lock (_authenticationRuntimeData)
-                    {
-                        foreach (AuthenticationRuntimeData authObj in _authenticationRuntimeData.Where(d => d.Token == changed))
-                            authObj.ToVerify = true;
-                    }
+                    foreach (AuthenticationRuntimeData authObj in _authenticationRuntimeData.Where(d => d.Token == changed))
+                        authObj.ToVerify = true;
                 }
-                return res;
             }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            return res;
         }
 
         public ResultCode DeleteAuthenticationToken(string token, string tokenToDelete)
         {
-            checkThread();
-            try
-            {
-                ResultCode res = SendQuery(new SocketRequest("DELAUT") { Args = new[] { token, tokenToDelete }, ParameterCount = new[] { 2 } });
-                if (res == ResultCode.OK)
-                    DropToken(tokenToDelete);
-                return res;
-            }
-            catch (Exception e)
-            {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            ResultCode res = SendCommand("DELAUT", token, tokenToDelete);
+            if (res == ResultCode.OK)
+                DropToken(tokenToDelete);
+            return res;
         }
 
         #endregion Permanent authentication tokens

@@ -46,28 +46,10 @@ namespace CcaAPI
             Func<bool> apply;
             if (answer[0] == "SURFIR") {
                 List<long> ids = result == ResultCode.OK ? answer[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(long.Parse).ToList() : null;
-                apply = () => {
-                    lock (_findInterviewResults) {
-                        Tuple<string, ResultCode, List<long>> entry;
-                        if (!_findInterviewResults.TryGetValue(requestId, out entry)) {
-                            return false;
-                        }
-                        _findInterviewResults[requestId] = Tuple.Create(entry.Item1, result, ids);
-                        return true;
-                    }
-                };
+                apply = () => FinishFind(_findInterviewResults, requestId, result, ids);
             } else {
                 IEnumerable<Helpers.SurveyInterviewData> interviews = result == ResultCode.OK ? CcaObjectSerializer.DeserializeObjects<Helpers.SurveyInterviewData>(answer[3], "Interviews") : null;
-                apply = () => {
-                    lock (_findInterviewsInAllSurveysResults) {
-                        Tuple<string, ResultCode, IEnumerable<Helpers.SurveyInterviewData>> entry;
-                        if (!_findInterviewsInAllSurveysResults.TryGetValue(requestId, out entry)) {
-                            return false;
-                        }
-                        _findInterviewsInAllSurveysResults[requestId] = Tuple.Create(entry.Item1, result, interviews);
-                        return true;
-                    }
-                };
+                apply = () => FinishFind(_findInterviewsInAllSurveysResults, requestId, result, interviews);
             }
             if (!apply()) {
                 Task.Run(async () => {
@@ -111,22 +93,18 @@ namespace CcaAPI
                 return iRes;
             }
 
-            try {
-                SocketRequest req = new SocketRequest("SURQDT") {
-                    Args = new string[] { token, surveyId.ToString(), String.Join(",", questionIds ?? new long[] { }), String.Join(",", interviewIds ?? new long[] { }),
-                        after.HasValue ? after.Value.ToString("o") : "", before.HasValue ? before.Value.ToString("o") : "",
-                        fromId.HasValue ? fromId.Value.ToString() : "", count.HasValue ? count.Value.ToString() : "" },
-                    ParameterCount = new int[] { 3 },
-                    CommandType = CommandType.DatabaseOperation
-                };
-                iRes = SendQuery(req);
-                if (iRes == ResultCode.OK) {
-                    data = CcaObjectSerializer.DeserializeObjects<Models.QuestionData>(req.Answer[2], "QuestionDataList").ToArray();
-                }
-                return iRes;
-            } catch (Exception e) {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
+            SocketRequest req = new SocketRequest("SURQDT") {
+                Args = new string[] { token, surveyId.ToString(), JoinIds(questionIds), JoinIds(interviewIds),
+                    after.HasValue ? after.Value.ToString("o") : "", before.HasValue ? before.Value.ToString("o") : "",
+                    fromId.HasValue ? fromId.Value.ToString() : "", count.HasValue ? count.Value.ToString() : "" },
+                ParameterCount = new int[] { 3 },
+                CommandType = CommandType.DatabaseOperation
+            };
+            iRes = SendRequest(req);
+            if (iRes == ResultCode.OK) {
+                data = CcaObjectSerializer.DeserializeObjects<Models.QuestionData>(req.Answer[2], "QuestionDataList").ToArray();
             }
+            return iRes;
         }
 
         public ResultCode UpdateSurveyInterviewData(string token, long surveyId, long interviewId, IEnumerable<Models.QuestionResponseData> responses)
@@ -145,16 +123,11 @@ namespace CcaAPI
                 return iRes;
             }
 
-            try {
-                SocketRequest req = new SocketRequest("SURUIS") {
-                    Args = new string[] { token, surveyId.ToString(), CcaObjectSerializer.SerializeObjects(interviewResponses.ToList(), "InterviewResponses") },
-                    ParameterCount = new int[] { 3 },
-                    CommandType = CommandType.DatabaseOperation
-                };
-                return SendQuery(req);
-            } catch (Exception e) {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            return SendRequest(new SocketRequest("SURUIS") {
+                Args = new string[] { token, surveyId.ToString(), CcaObjectSerializer.SerializeObjects(interviewResponses.ToList(), "InterviewResponses") },
+                ParameterCount = new int[] { 3 },
+                CommandType = CommandType.DatabaseOperation
+            });
         }
 
         public ResultCode SetCompletedStatusForInterviews(string token, long surveyId, int[] interviewIds, bool completed)
@@ -165,16 +138,11 @@ namespace CcaAPI
                 return iRes;
             }
 
-            try {
-                SocketRequest req = new SocketRequest("SURCPL") {
-                    Args = new string[] { token, surveyId.ToString(), String.Join(",", interviewIds), completed ? "1" : "0" },
-                    ParameterCount = new int[] { 3 },
-                    CommandType = CommandType.DatabaseOperation
-                };
-                return SendQuery(req);
-            } catch (Exception e) {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-            }
+            return SendRequest(new SocketRequest("SURCPL") {
+                Args = new string[] { token, surveyId.ToString(), String.Join(",", interviewIds), completed ? "1" : "0" },
+                ParameterCount = new int[] { 3 },
+                CommandType = CommandType.DatabaseOperation
+            });
         }
 
         #endregion
@@ -197,20 +165,13 @@ namespace CcaAPI
                 return ResultCode.WebServiceAccessDenied;
             }
 
-            try {
-                SocketRequest req = new SocketRequest("SURFBK") {
-                    Args = new string[] { token, firstResult.ToString(), maxResults.ToString(), CcaObjectSerializer.SerializeObject(conditions ?? new Models.FindSurveyFeedbackConditions()) },
-                    ParameterCount = new int[] { 3 }
-                };
-                ResultCode iRes = SendQuery(req);
-                if (iRes == ResultCode.OK) {
-                    outLstResults = CcaObjectSerializer.DeserializeObjects<Models.SurveyFeedback>(req.Answer[2], "SurveyFeedbacks")
-                        .Where(f => supRestriction.IsAllow(SupervisorRestriction.Option.View, CcaObjectType.Survey, f.SurveyId)).ToList();
-                }
-                return iRes;
-            } catch (Exception e) {
-                throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
+            string[] answer;
+            ResultCode iRes = SendCommand("SURFBK", out answer, token, firstResult.ToString(), maxResults.ToString(), CcaObjectSerializer.SerializeObject(conditions ?? new Models.FindSurveyFeedbackConditions()));
+            if (iRes == ResultCode.OK) {
+                outLstResults = CcaObjectSerializer.DeserializeObjects<Models.SurveyFeedback>(answer[2], "SurveyFeedbacks")
+                    .Where(f => supRestriction.IsAllow(SupervisorRestriction.Option.View, CcaObjectType.Survey, f.SurveyId)).ToList();
             }
+            return iRes;
         }
 
         /// <summary>
@@ -233,24 +194,17 @@ namespace CcaAPI
         {
             checkThread();
             ResultCode iRes = CheckSurveyRights(token, surveyId);
-            byte[] data = null;
+            SocketRequest req = null;
             if (iRes == ResultCode.OK) {
-                try {
-                    SocketRequest req = new SocketRequest(command) { Args = new string[] { token, surveyId.ToString(), feedbackId.ToString() }, ParameterCount = new int[] { 3 } };
-                    iRes = SendQuery(req);
-                    data = req.Bytes ?? new byte[] { };
-                } catch (Exception e) {
-                    throw new FaultException<Models.Fault>(new Models.Fault("", e.ToString(), ""), e.ToString());
-                }
+                iRes = SendCommand(command, out req, token, surveyId.ToString(), feedbackId.ToString());
             }
             if (iRes != ResultCode.OK) {
                 throw new FaultException<Models.Fault>(new Models.Fault(((int)iRes).ToString(), iRes.ToString(), ""), iRes.ToString());
             }
-
+            byte[] data = req.Bytes ?? new byte[] { };
             string dataToken = _FileCache.GetDataToken(fileName, true);
-            _FileCache.UploadFileToCache(data, dataToken, "", 100);
+            _FileCache.UploadFileToCache(data, dataToken, "", 100, close: true);
             _FileCache.SetUploadFileToCacheProgressParameters(dataToken, "", iRes, data.Length);
-            _FileCache.CloseCachedObject(dataToken);
             return dataToken;
         }
 

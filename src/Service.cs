@@ -491,6 +491,8 @@ namespace CcaAPI
         {
             if (!string.IsNullOrEmpty(obj.UserName))
                 obj.Name = obj.UserName; //if username is set, update name attribute also, to preserve both properties' alignment
+            if (!string.IsNullOrEmpty(obj.UserName) && props != null && props.Contains("UserName") && !props.Contains("Name"))
+                props = props.Concat(new[] { "Name" }).ToArray();
             return SetObject(token, obj, props, ref objid, "");
         }
 

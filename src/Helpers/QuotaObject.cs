@@ -15,7 +15,7 @@ namespace CcaAPI.Helpers
         public long SurveyId { get; set; }
 
         /// <summary>
-        /// The task file. Setting it rebuilds Quota unless Quota holds unsaved edits; a file that does not parse leaves Quota as it was.
+        /// The task file. Setting it rebuilds Quota unless it holds unsaved edits or the file does not parse.
         /// </summary>
         public byte[] Survey
         {
@@ -46,9 +46,6 @@ namespace CcaAPI.Helpers
 
         public bool Modified { get; set; }
 
-        /// <summary>
-        /// Token of the session holding the edit lock, null when unlocked.
-        /// </summary>
         public string LockToken { get; set; }
 
         public long LockUserId { get; set; }

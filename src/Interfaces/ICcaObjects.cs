@@ -53,9 +53,9 @@ namespace CcaAPI.Interfaces
         ResultCode SetGeneralSetting(string token, GeneralSetting obj, string[] props, ref long objid);
 
         [OperationContract]
-        ResultCode GetAgents(string token, long[] ids, string[] properties, AgentSettings settings, ref List<ContactCenter.Models.CcaObject.Agent> objLst);
+        ResultCode GetAgents(string token, long[] ids, string[] properties, AgentSettings settings, ref List<Agent> objLst);
         [OperationContract]
-        ResultCode SetAgent(string token, ContactCenter.Models.CcaObject.Agent obj, string[] props, ref long objid);
+        ResultCode SetAgent(string token, Agent obj, string[] props, ref long objid);
         [OperationContract]
         ResultCode DeleteAgent(string token, long id);
 
@@ -187,14 +187,14 @@ namespace CcaAPI.Interfaces
         ResultCode DeleteSla(string token, long id);
 
         [OperationContract]
-        ResultCode GetWebs(string token, long[] ids, string[] properties, WebSettings settings, ref List<ContactCenter.Models.CcaObject.Web> objLst);
+        ResultCode GetWebs(string token, long[] ids, string[] properties, WebSettings settings, ref List<Web> objLst);
         [OperationContract]
         ResultCode SetWeb(string token, Web obj, string[] props, ref long objid);
         [OperationContract]
         ResultCode DeleteWeb(string token, long id);
 
         [OperationContract]
-        ResultCode GetWebConnections(string token, long[] ids, string[] properties, WebConnectionSettings settings, ref List<ContactCenter.Models.CcaObject.WebConnection> objLst);
+        ResultCode GetWebConnections(string token, long[] ids, string[] properties, WebConnectionSettings settings, ref List<WebConnection> objLst);
         [OperationContract]
         ResultCode SetWebConnection(string token, WebConnection obj, string[] props, ref long objid);
 

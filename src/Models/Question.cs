@@ -39,9 +39,6 @@ namespace CcaAPI.Models
         [DataMember]
         public int RotationSeed { get; set; }
 
-        /// <summary>
-        /// Caption per language id.
-        /// </summary>
         [DataMember]
         public Dictionary<int, string> Captions { get; set; }
 
@@ -50,18 +47,16 @@ namespace CcaAPI.Models
 
         public string ToXML()
         {
-            XElement element = new XElement("Question",
+            return new XElement("Question",
                 new XAttribute("Id", Id),
                 new XAttribute("ParentId", ParentId),
                 new XAttribute("Shortcut", Shortcut ?? ""),
                 new XAttribute("AlwaysLinkExclusiveResponses", AlwaysLinkExclusiveResponses),
                 new XAttribute("RotationSeed", RotationSeed),
+                Type.HasValue ? new XAttribute("Type", Type.Value) : null,
                 Captions?.Select(c => new XElement("Caption", new XAttribute("Lang", c.Key), c.Value)),
                 Responses?.Select(r => new XElement("Response", new XAttribute("Id", r.Id),
-                    r.Captions?.Select(c => new XElement("Caption", new XAttribute("Lang", c.Key), c.Value)))));
-            if (Type.HasValue)
-                element.Add(new XAttribute("Type", Type.Value));
-            return element.ToString();
+                    r.Captions?.Select(c => new XElement("Caption", new XAttribute("Lang", c.Key), c.Value))))).ToString();
         }
 
         public void FromXML(string xml)

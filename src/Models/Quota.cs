@@ -20,17 +20,13 @@ namespace CcaAPI.Models
             Nodes = tree.Root.Descendants().Select(node =>
             {
                 IQuestion question = tree.Survey.Questions.FirstOrDefault(q => q.Id == node.QuestionNode()?.QuestionId);
-                string name = node.Name;
-                if (node.Type == QuotaNodeType.Question)
-                    name = question?.GetCaption(context) ?? question?.Shortcut;
-                else if (node.Type == QuotaNodeType.Response)
-                    name = question?.Responses.FirstOrDefault(r => r.Id == node.ResponseId)?.GetCaption(context);
                 return new QuotaNode
                 {
                     Token = node.Token,
                     ParentToken = node.Parent.Token,
                     Type = node.Type,
-                    Name = name,
+                    Name = node.Type == QuotaNodeType.Question ? question?.GetCaption(context) ?? question?.Shortcut
+                        : node.Type == QuotaNodeType.Response ? question?.Responses.FirstOrDefault(r => r.Id == node.ResponseId)?.GetCaption(context) : node.Name,
                     QuestionId = node.QuestionId,
                     ResponseId = node.ResponseId,
                     Minimum = node.Minimum,
@@ -85,9 +81,6 @@ namespace CcaAPI.Models
         public int Observed { get; set; }
     }
 
-    /// <summary>
-    /// New values of one quota node; Minimum and Maximum apply to range nodes only.
-    /// </summary>
     [DataContract]
     public class QuotaValues
     {
@@ -104,9 +97,6 @@ namespace CcaAPI.Models
         public double? Maximum { get; set; }
     }
 
-    /// <summary>
-    /// The edit lock a user holds on the quota of a survey task.
-    /// </summary>
     [DataContract]
     public class QuotaLock
     {
@@ -144,7 +134,7 @@ namespace CcaAPI.Models
     }
 
     /// <summary>
-    /// Contacts of a calling list that fall in a quota node, those still callable, and the completes the node still needs.
+    /// Contacts of a list in a quota node, those still callable, and the completes the node still needs.
     /// </summary>
     [DataContract]
     public class QuotaAvailabilityDetails
@@ -159,9 +149,6 @@ namespace CcaAPI.Models
         public int? Needed { get; set; }
     }
 
-    /// <summary>
-    /// The share of a quota node given to one web broker or face-to-face agent, and what it completed.
-    /// </summary>
     [DataContract]
     public class QuotaAllocationObject
     {

@@ -1,10 +1,13 @@
-// Stand-in for the CCA server (the real one commands telephony): answers the service's commands from its state in memory, seeded from data/data.xml.
+// Stand-in for the CCA server: answers the service's commands from its state in memory, seeded from data/data.xml.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using ContactCenter.Enums;
@@ -21,10 +24,7 @@ namespace CcaServer
             public string[] Args;
             public byte[] Payload;
 
-            public string Arg(int i)
-            {
-                return i < Args.Length ? Args[i] : "";
-            }
+            public string Arg(int i) => i < Args.Length ? Args[i] : "";
         }
 
         public class Answer
@@ -34,26 +34,19 @@ namespace CcaServer
             public byte[] Payload;
         }
 
-        private class Client
-        {
-            public TcpClient Tcp;
-            public Stream Stream;
-            public readonly object WriteLock = new object();
-        }
-
         private readonly Dictionary<string, Func<Request, Answer>> _handlers = new Dictionary<string, Func<Request, Answer>>();
-        private readonly List<Client> _clients = new List<Client>();
+        private readonly List<TcpClient> _clients = new List<TcpClient>();
         [ThreadStatic]
         private static List<Tuple<string, byte[], string[]>> _pushesAfterAnswer;
         private TcpListener _listener;
 
-        /// <summary>The server's whole state: data.xml as loaded, changed in memory by the commands.</summary>
+        /// <summary>data.xml as loaded, changed in memory by the commands.</summary>
         public XElement Data { get; }
 
-        /// <summary>The folder of data.xml; files that the data names (task files, recordings, set-up files) lie beside it.</summary>
+        /// <summary>The folder of data.xml and the files it names.</summary>
         public string DataFolder { get; }
 
-        /// <summary>Taken while a command runs: the commands see and change the state one at a time.</summary>
+        /// <summary>Taken while a command runs.</summary>
         public readonly object Lock = new object();
 
         public Server(string dataFile)
@@ -69,27 +62,52 @@ namespace CcaServer
             RegisterReports();
         }
 
-        partial void RegisterSessions();
-        partial void RegisterObjects();
-        partial void RegisterSurveys();
-        partial void RegisterQuota();
-        partial void RegisterLists();
-        partial void RegisterCalls();
-        partial void RegisterReports();
+        private void Handle(string name, Func<Request, Answer> handler) => _handlers[name] = handler;
 
-        private void Handle(string name, Func<Request, Answer> handler)
+        /// <summary>A command whose first argument is a token: the handler gets the token's Agent; an invalid token is refused.</summary>
+        private void HandleAgent(string name, Func<Request, XElement, Answer> handler, ResultCode invalid = ResultCode.InvalidToken) =>
+            Handle(name, r => SessionAgent(r.Arg(0)) is XElement agent ? handler(r, agent) : Fail(invalid));
+
+        public static Answer Ok(params string[] fields) => Fail(ResultCode.OK, fields);
+
+        /// <summary>Answers code, in Answer[1] too, and the fields after it.</summary>
+        public static Answer Fail(ResultCode code, params string[] fields) => new Answer { Code = (int)code, Fields = new[] { ((int)code).ToString() }.Concat(fields).ToArray() };
+
+        private static Answer NotFound => Fail(ResultCode.ObjectNotFound);
+
+        private static Answer NoRight => Fail(ResultCode.WebServiceAccessNoRightToCommand);
+
+        private static Answer Bytes(byte[] payload, params string[] fields) => new Answer { Fields = new[] { "0" }.Concat(fields).ToArray(), Payload = payload };
+
+        private static Answer Done(Action action)
         {
-            _handlers[name] = handler;
+            action();
+            return Ok();
         }
 
-        public static Answer Ok(params string[] fields)
-        {
-            return new Answer { Code = 0, Fields = new[] { "0" }.Concat(fields).ToArray() };
-        }
+        /// <summary>A child element's value, else the attribute's.</summary>
+        private static string V(XElement e, string name) => (string)e?.Element(name) ?? (string)e?.Attribute(name);
 
-        public static Answer Fail(ResultCode code)
+        private static XElement ById(IEnumerable<XElement> items, string id) => items.FirstOrDefault(e => V(e, "Id") == id);
+
+        private static string[] Split(string list) => list.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+
+        /// <summary>The key and value of each line of a PropertyList text.</summary>
+        private static IEnumerable<string[]> Properties(string text) => Regex.Matches(text, @"^((?:[^\\=\n]|\\.)*)=(.*)$", RegexOptions.Multiline).Cast<Match>()
+            .Select(m => new[] { Regex.Unescape(m.Groups[1].Value), Regex.Unescape(m.Groups[2].Value) });
+
+        /// <summary>The general option (RestrictionManagement.Allow...) of the agent's Restriction.</summary>
+        private bool Allowed(XElement agent, string option) => (bool?)FindObject("Restriction", V(agent, "RestrictionId"))?.Element("RestrictionManagement")?.Element("Allow" + option) == true;
+
+        /// <summary>Database settings: the attributes named of e and its Password RSA-encrypted with the public key, base64.</summary>
+        private static string DatabaseSettings(string root, XElement e, string key, bool oaep, params string[] names)
         {
-            return new Answer { Code = (int)code, Fields = new[] { ((int)code).ToString() } };
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+            {
+                rsa.FromXmlString(key);
+                return new XElement(root, names.Select(n => new XElement(n, V(e, n))),
+                    new XElement("EncryptedPassword", Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(V(e, "Password")), oaep)))).ToString();
+            }
         }
 
         /// <summary>Listens on 127.0.0.1 at the port (0: any free one) and returns the port.</summary>
@@ -106,15 +124,13 @@ namespace CcaServer
             _listener.Stop();
             lock (_clients)
             {
-                foreach (Client client in _clients)
-                    client.Tcp.Close();
+                foreach (TcpClient client in _clients)
+                    client.Close();
                 _clients.Clear();
             }
         }
 
-        /// <summary>
-        /// Sends a message unasked (frame Id 0) to every connected service; inside a command it goes out right after the command's answer.
-        /// </summary>
+        /// <summary>Sends a message unasked (frame Id 0) to every service; inside a command right after its answer.</summary>
         public void Push(string name, byte[] payload, params string[] fields)
         {
             if (_pushesAfterAnswer != null)
@@ -122,10 +138,10 @@ namespace CcaServer
                 _pushesAfterAnswer.Add(Tuple.Create(name, payload, fields));
                 return;
             }
-            Client[] clients;
+            TcpClient[] clients;
             lock (_clients)
                 clients = _clients.ToArray();
-            foreach (Client client in clients)
+            foreach (TcpClient client in clients)
                 Write(client, 0, name, 0, fields, payload);
         }
 
@@ -135,8 +151,7 @@ namespace CcaServer
             {
                 while (true)
                 {
-                    TcpClient tcp = _listener.AcceptTcpClient();
-                    Client client = new Client { Tcp = tcp, Stream = tcp.GetStream() };
+                    TcpClient client = _listener.AcceptTcpClient();
                     lock (_clients)
                         _clients.Add(client);
                     new Thread(() => Serve(client)) { IsBackground = true, Name = "CcaServerClient" }.Start();
@@ -147,9 +162,9 @@ namespace CcaServer
             }
         }
 
-        private void Serve(Client client)
+        private void Serve(TcpClient client)
         {
-            Stream stream = new BufferedStream(client.Tcp.GetStream());
+            Stream stream = new BufferedStream(client.GetStream());
             try
             {
                 while (true)
@@ -182,10 +197,10 @@ namespace CcaServer
             }
             lock (_clients)
                 _clients.Remove(client);
-            client.Tcp.Close();
+            client.Close();
         }
 
-        private static void Write(Client client, long id, string name, int code, string[] fields, byte[] payload)
+        private static void Write(TcpClient client, long id, string name, int code, string[] fields, byte[] payload)
         {
             int len = payload == null ? 0 : payload.Length;
             List<string> line = new List<string> { id.ToString(), name, code.ToString(), len.ToString() };
@@ -193,17 +208,16 @@ namespace CcaServer
             byte[] bytes = Frame.EncodeLine(line);
             try
             {
-                lock (client.WriteLock)
+                lock (client)
                 {
-                    client.Stream.Write(bytes, 0, bytes.Length);
+                    client.GetStream().Write(bytes, 0, bytes.Length);
                     if (len > 0)
-                        client.Stream.Write(payload, 0, len);
-                    client.Stream.Flush();
+                        client.GetStream().Write(payload, 0, len);
                 }
             }
             catch (Exception)
             {
-                client.Tcp.Close();
+                client.Close();
             }
         }
     }

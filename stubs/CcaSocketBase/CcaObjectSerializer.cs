@@ -1,7 +1,5 @@
-// Stand-in for the maker's ContactCenter socket library: XML form of the objects the CCA server sends and takes.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;

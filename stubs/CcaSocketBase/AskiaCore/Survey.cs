@@ -77,10 +77,6 @@ namespace AskiaCore
         }
     }
 
-    /// <summary>
-    /// Reads the survey document: &lt;Survey Id Name DefaultLanguageId&gt; with &lt;Question&gt; (&lt;Caption Lang&gt;, &lt;Response&gt;),
-    /// &lt;Resource Id Name&gt;base64&lt;/Resource&gt; and &lt;Revision Id UpdatedAt&gt; children.
-    /// </summary>
     public static class SurveyFactory
     {
         public static ISurvey Load(XElement survey)
@@ -158,14 +154,9 @@ namespace AskiaCore
 
             public uint GetChecksum()
             {
-                ContactCenter.Crc32 crc = new ContactCenter.Crc32();
-                crc.ComputeHash(_data);
-                return crc.CrcValue;
+                return new ContactCenter.Crc32().ComputeHash(_data);
             }
 
-            /// <summary>
-            /// Writes the resource as the file directory\Name, the path the engine's callers open.
-            /// </summary>
             public bool Extract(string directory)
             {
                 try
@@ -173,11 +164,7 @@ namespace AskiaCore
                     File.WriteAllBytes(directory + "\\" + Name, _data);
                     return true;
                 }
-                catch (IOException)
-                {
-                    return false;
-                }
-                catch (UnauthorizedAccessException)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
                     return false;
                 }

@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter socket library: annotations that mark a stretch of a call's recording.
 using System.Runtime.Serialization;
 
 namespace ContactCenter.Models.Shared

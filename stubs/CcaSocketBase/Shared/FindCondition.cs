@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter socket library: a condition of a server-side search.
 using System.Runtime.Serialization;
 
 namespace ContactCenter.Models.Shared

@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter socket library: a contact of a calling list.
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

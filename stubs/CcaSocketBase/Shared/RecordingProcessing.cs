@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter socket library: recording requests and the speech jobs that process recordings.
 using System;
 using System.Runtime.Serialization;
 

@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter socket library: a logged call and a call in progress.
 using System;
 using System.Runtime.Serialization;
 

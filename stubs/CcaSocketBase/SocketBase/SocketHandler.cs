@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter socket library: the TCP connection to the CCA server (frame format in stubs/README.md).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -43,7 +42,7 @@ namespace ContactCenter.SocketBase
 
         public string ServiceToken { get; set; }
 
-        public bool Connected => _client != null && _client.Connected;
+        public bool Connected => _client?.Connected == true;
 
         public bool Connect()
         {
@@ -70,13 +69,19 @@ namespace ContactCenter.SocketBase
             }
         }
 
-        public void Disconnect()
+        /// <summary>
+        /// Closes client if it is still the connection (the connection when null) and ends every wait for an answer.
+        /// </summary>
+        private void Disconnect(TcpClient client)
         {
             lock (_writeLock)
             {
-                _client?.Close();
-                _client = null;
-                _stream = null;
+                if (client == null || _client == client)
+                {
+                    _client?.Close();
+                    _client = null;
+                    _stream = null;
+                }
             }
             foreach (long id in _pending.Keys)
                 if (_pending.TryRemove(id, out Pending p))
@@ -102,7 +107,7 @@ namespace ContactCenter.SocketBase
             catch (Exception)
             {
                 _pending.TryRemove(req.Id, out p);
-                Disconnect();
+                Disconnect(null);
                 return ResultCode.NoConnection;
             }
             if (!p.Done.Wait(timeoutMs <= 0 || req.WaitFor ? Timeout.Infinite : timeoutMs))
@@ -172,18 +177,7 @@ namespace ContactCenter.SocketBase
             catch (Exception)
             {
             }
-            lock (_writeLock)
-            {
-                if (_client == client)
-                {
-                    client.Close();
-                    _client = null;
-                    _stream = null;
-                }
-            }
-            foreach (long id in _pending.Keys)
-                if (_pending.TryRemove(id, out Pending p))
-                    p.Done.Set();
+            Disconnect(client);
         }
     }
 

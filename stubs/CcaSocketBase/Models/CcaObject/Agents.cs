@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter object model: agents, locations, restrictions and skills.
 namespace ContactCenter.Models.CcaObject
 {
     public class Agent : BaseCcaObject

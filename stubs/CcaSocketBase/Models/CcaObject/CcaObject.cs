@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter object model: the roots of the configuration objects.
 using ContactCenter.Models.CcaObject.Enums;
 
 namespace ContactCenter.Models.CcaObject

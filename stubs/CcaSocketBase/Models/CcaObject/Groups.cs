@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter object model: agent groups.
 using System.Collections.Generic;
 
 namespace ContactCenter.Models.CcaObject

@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter object model: jobs, their links and schedules.
 namespace ContactCenter.Models.CcaObject
 {
     public class Job : BaseCcaObject { }

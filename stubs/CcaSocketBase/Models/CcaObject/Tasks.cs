@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter object model: tasks (surveys and scripts).
 using System.IO;
 
 namespace ContactCenter.Models.CcaObject

@@ -30,15 +30,9 @@ namespace ContactCenter.Models.Quota
         public QuotaTreeNode Parent { get; internal set; }
         public List<QuotaTreeNode> Children { get; } = new List<QuotaTreeNode>();
 
-        /// <summary>
-        /// The node itself when it is a question node, else the nearest question node above it.
-        /// </summary>
         public QuotaTreeNode QuestionNode()
         {
-            QuotaTreeNode node = this;
-            while (node != null && node.Type != QuotaNodeType.Question)
-                node = node.Parent;
-            return node;
+            return Type == QuotaNodeType.Question ? this : Parent?.QuestionNode();
         }
 
         public IEnumerable<QuotaTreeNode> Descendants()
@@ -48,8 +42,7 @@ namespace ContactCenter.Models.Quota
     }
 
     /// <summary>
-    /// The survey of a task file and its quota tree. The root has token 0; &lt;Node Token Type QuestionId ResponseId Name
-    /// Min Max Target Observed&gt; elements nest below &lt;Quota&gt;.
+    /// The survey of a task file and its quota tree, &lt;Node&gt; elements below &lt;Quota&gt;; the root has token 0.
     /// </summary>
     public class QuotaTree
     {
@@ -125,21 +118,15 @@ namespace ContactCenter.Models.Quota
         private static XElement Write(QuotaTreeNode node, XElement element)
         {
             foreach (QuotaTreeNode child in node.Children)
-            {
-                XElement e = new XElement("Node", new XAttribute("Token", child.Token), new XAttribute("Type", child.Type));
-                if (child.Type == QuotaNodeType.Question)
-                    e.Add(new XAttribute("QuestionId", child.QuestionId));
-                if (child.Type == QuotaNodeType.Response)
-                    e.Add(new XAttribute("ResponseId", child.ResponseId));
-                if (child.Type == QuotaNodeType.Group)
-                    e.Add(new XAttribute("Name", child.Name ?? ""));
-                if (child.Type == QuotaNodeType.Range)
-                    e.Add(new XAttribute("Min", child.Minimum), new XAttribute("Max", child.Maximum));
-                if (child.Target.HasValue)
-                    e.Add(new XAttribute("Target", child.Target.Value));
-                e.Add(new XAttribute("Observed", child.Observed));
-                element.Add(Write(child, e));
-            }
+                element.Add(Write(child, new XElement("Node",
+                    new XAttribute("Token", child.Token),
+                    new XAttribute("Type", child.Type),
+                    child.Type == QuotaNodeType.Question ? new XAttribute("QuestionId", child.QuestionId) : null,
+                    child.Type == QuotaNodeType.Response ? new XAttribute("ResponseId", child.ResponseId) : null,
+                    child.Type == QuotaNodeType.Group ? new XAttribute("Name", child.Name ?? "") : null,
+                    child.Type == QuotaNodeType.Range ? new[] { new XAttribute("Min", child.Minimum), new XAttribute("Max", child.Maximum) } : null,
+                    child.Target.HasValue ? new XAttribute("Target", child.Target.Value) : null,
+                    new XAttribute("Observed", child.Observed))));
             return element;
         }
     }

@@ -1,4 +1,3 @@
-// Stand-in for the maker's ContactCenter object model: enums and the enum entry of the object model.
 namespace ContactCenter.Models.CcaObject.Enums
 {
     /// <summary>
