@@ -1,3 +1,4 @@
+// Stand-in for the CCA server: its console start; the server itself is Server.cs.
 using System;
 using System.IO;
 using System.Threading;

@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: XML form of the objects the CCA server sends and takes.
 using System;
 using System.Collections.Generic;
 using System.Linq;

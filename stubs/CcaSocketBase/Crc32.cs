@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: the CRC-32 (IEEE 802.3) of data sent to and from the CCA server.
 namespace ContactCenter
 {
     public class Crc32

@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: named values sent to the CCA server as one argument.
 using System.Collections.Generic;
 using System.Text;
 

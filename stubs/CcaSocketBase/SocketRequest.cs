@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: one command to the CCA server and its answer.
 using System.Runtime.Serialization;
 using System.Threading;
 using ContactCenter.SocketBase;

@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter.Enums: the result codes of the CCA server and the API.
 namespace ContactCenter.Enums
 {
     public enum ResultCode

@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: annotations that mark a stretch of a call's recording.
 using System.Runtime.Serialization;
 
 namespace ContactCenter.Models.Shared

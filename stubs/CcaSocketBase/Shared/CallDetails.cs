@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: what the server logged of one call.
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: a condition of a server-side search.
 using System.Runtime.Serialization;
 
 namespace ContactCenter.Models.Shared

@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: a contact of a calling list.
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

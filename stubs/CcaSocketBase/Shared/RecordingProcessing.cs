@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: recording requests and the speech jobs that process recordings.
 using System;
 using System.Runtime.Serialization;
 

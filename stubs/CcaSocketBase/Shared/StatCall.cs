@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: a logged call and a call in progress.
 using System;
 using System.Runtime.Serialization;
 

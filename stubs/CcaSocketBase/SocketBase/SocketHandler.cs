@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter socket library: the TCP connection to the CCA server (frame format in stubs/README.md).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter library: what a supervisor's restriction allows (XML format in stubs/README.md).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter object model: agents, locations, restrictions and skills.
 namespace ContactCenter.Models.CcaObject
 {
     public class Agent : BaseCcaObject

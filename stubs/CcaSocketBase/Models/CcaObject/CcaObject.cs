@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter object model: the roots of the configuration objects.
 using ContactCenter.Models.CcaObject.Enums;
 
 namespace ContactCenter.Models.CcaObject

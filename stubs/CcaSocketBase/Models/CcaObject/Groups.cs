@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter object model: agent groups.
 using System.Collections.Generic;
 
 namespace ContactCenter.Models.CcaObject

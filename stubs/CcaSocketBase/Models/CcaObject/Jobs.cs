@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter object model: jobs, their links and schedules.
 namespace ContactCenter.Models.CcaObject
 {
     public class Job : BaseCcaObject { }

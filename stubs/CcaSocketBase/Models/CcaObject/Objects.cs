@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter object model: the other configuration objects.
 using ContactCenter.Models.CcaObject.Enums;
 
 namespace ContactCenter.Models.CcaObject

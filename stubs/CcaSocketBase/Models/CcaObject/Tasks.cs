@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter object model: tasks (surveys and scripts).
 using System.IO;
 
 namespace ContactCenter.Models.CcaObject

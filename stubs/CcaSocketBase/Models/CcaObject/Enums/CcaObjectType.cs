@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter object model: the object type codes the CCA server and the restrictions use.
 namespace ContactCenter.Models.CcaObject.Enums
 {
     /// <summary>

@@ -1,3 +1,4 @@
+// Stand-in for the maker's ContactCenter object model: enums and the enum entry of the object model.
 namespace ContactCenter.Models.CcaObject.Enums
 {
     /// <summary>
