@@ -171,7 +171,7 @@ namespace CcaAPI
                     log.Warn("Objects of type " + objectType.Name + " not loaded: " + res);
             }
             lock (_objectsLock)
-                _objects = loaded;
+                _objects = loaded.Concat(_objects.Where(m => m.ObjectType == typeof(QuotaObject))).ToList();
         }
 
         private void LoadKnownEvents()
@@ -453,7 +453,7 @@ namespace CcaAPI
                             {
                                 subscription.CallbackProxy.NotifyCallEvent(subscription.ConnectionId, subscription.Id, callId, agentId, evt, time, callInfo);
                             }
-                            catch (Exception e) when (e is System.ServiceModel.CommunicationException || e is TimeoutException)
+                            catch (Exception e) when (e is System.ServiceModel.CommunicationException || e is TimeoutException || e is ObjectDisposedException)
                             {
                                 subscription.ConnectionValid = false;
                             }

@@ -614,7 +614,7 @@ namespace CcaAPI
                     {
                         subscription.ObjectsCallbackProxy.NotifyObjectEvent(subscription.ConnectionId, subscription.Id, CcaObjectType.Survey, quotaObject.SurveyId, "QuotaUpdate", quota);
                     }
-                    catch (Exception e) when (e is CommunicationException || e is TimeoutException)
+                    catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is ObjectDisposedException)
                     {
                         subscription.ConnectionValid = false;
                     }

@@ -340,7 +340,7 @@ namespace CcaAPI
                             if (isValid)
                                 try
                                 {
-                                    // An aborted channel or a timeout marks the subscription
+                                    // An aborted or disposed channel or a timeout marks the subscription
                                     // invalid, so later updates skip it. It stays in the list
                                     // until unsubscribed.
                                     subscription.ObjectsCallbackProxy.NotifyObjectChanges(_updCnt, subscription.ConnectionId, subscription.Id, jsonResponse);
@@ -348,6 +348,8 @@ namespace CcaAPI
                                 catch (System.ServiceModel.CommunicationObjectAbortedException)
                                 { subscription.ConnectionValid = false; }
                                 catch (System.TimeoutException)
+                                { subscription.ConnectionValid = false; }
+                                catch (System.ObjectDisposedException)
                                 { subscription.ConnectionValid = false; }
                         }
                     }
@@ -438,6 +440,8 @@ namespace CcaAPI
                                         catch (System.ServiceModel.CommunicationObjectAbortedException)
                                         { subscription.ConnectionValid = false; }
                                         catch (System.TimeoutException)
+                                        { subscription.ConnectionValid = false; }
+                                        catch (System.ObjectDisposedException)
                                         { subscription.ConnectionValid = false; }
                                 }
                             }

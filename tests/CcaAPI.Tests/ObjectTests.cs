@@ -120,6 +120,19 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
+        public void ASubscriberWhoseClientWentAwayDoesNotStopTheOthers()
+        {
+            long link = SetJobLink("x");
+            var gone = _host.Duplex<IDuplexCcaObjects>(new Callback());
+            Ok(gone.SubscribeToObjectUpdateNotifications(_token, "gone", "upd", CcaObjectType.JobLink, new[] { link }, null));
+            var cb = new Callback();
+            Ok(_host.Duplex<IDuplexCcaObjects>(cb).SubscribeToObjectUpdateNotifications(_token, "live", "upd", CcaObjectType.JobLink, new[] { link }, null));
+            ((System.ServiceModel.ICommunicationObject)gone).Abort();
+            SetJobLink("y", link, "Name");
+            Assert.StartsWith("upd ", cb.Next());
+        }
+
+        [Fact]
         public void SubscriptionsGetOnlyMatchingIdsPropertiesAndViewableObjects()
         {
             long a = SetJobLink("a"), b = SetJobLink("b"), none = 0;

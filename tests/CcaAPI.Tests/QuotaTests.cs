@@ -115,6 +115,21 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
+        public void QuotaLockAndSubscriptionSurviveResetService()
+        {
+            var events = new Callback();
+            Ok(_host.Duplex<IDuplexCcaQuota>(events).SubscribeToQuotaUpdateNotifications(_token, "cr", "sr", 10, 0));
+            Ok(_quota.DoLock(_token, 10, true));
+            _api.ResetService();
+            Assert.Equal(2, _quota.GetQuotaLock(_token, 10));
+            events.Drain();
+            Ok(_api.SetCompletedStatusForInterviews(_token, 10, new[] { 2 }, true));
+            Assert.Equal("sr 10 QuotaUpdate", events.Next());
+            Ok(_api.SetCompletedStatusForInterviews(_token, 10, new[] { 2 }, false));
+            Ok(_quota.DoLock(_token, 10, false));
+        }
+
+        [Fact]
         public void J19_FaceAgentGetsTheSurveyOfItsCapiGroupWithQuota()
         {
             Ok(_host.Http<IAgentService_V1>().GetFaceSurveys(_host.LogIn("agent1", "Face"), out var surveys));
