@@ -33,6 +33,8 @@ namespace CcaAPI.Tests
 
         public HostFixture()
         {
+            // Mono's WCF listener and duplex loops each block a pool thread; under CPU load the pool grows too slowly.
+            ThreadPool.SetMinThreads(100, 100);
             CcaServer = NewServer();
             Service = NewService(CcaServer.Start(0), FileCacheFolder);
             HttpBase = new Uri("http://127.0.0.1:" + FreePort() + "/CcaAPI/");
