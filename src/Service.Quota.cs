@@ -98,6 +98,8 @@ namespace CcaAPI
                 if (result != ResultCode.OK)
                     return result;
                 quotaObject.Survey = file;
+                foreach (IResource resource in quotaObject.Quota?.Survey.Resources ?? new IResource[0])
+                    _FileCache.RemoveCachedObject(_FileCache.GetDataTokenForString("SurveyTask_" + quotaObject.SurveyId + "_Resource_" + resource.Name));
                 return quotaObject.Quota != null ? ResultCode.OK : ResultCode.InconsistentObject;
             }
             finally

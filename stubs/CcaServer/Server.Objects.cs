@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using ContactCenter.Enums;
 using ContactCenter.Models.CcaObject;
@@ -81,9 +82,10 @@ namespace CcaServer
                 Answer refused = CheckSet(r, (sr, ct) => id == 0 ? sr.IsAllowNew(ct) : sr.IsAllow(SupervisorRestriction.Option.Edit, ct, id));
                 if (refused != null || id != 0 && obj == null)
                     return refused ?? NotFound;
+                XElement content = r.Payload != null && type == "SurveyTask" && SurveyFile(id) != null ? XElement.Parse(Encoding.UTF8.GetString(r.Payload)) : null;
                 if (obj == null)
                 {
-                    id = Objects(type).Select(o => (long)o.Element("Id")).DefaultIfEmpty().Max() + 1;
+                    id = ObjectsRoot.Elements().Elements("Id").Select(e => (long)e).DefaultIfEmpty().Max() + 1;
                     ObjectsRoot.Add(obj = new XElement(type, new XElement("Id", id)));
                 }
                 XElement changed = new XElement(type, new XElement("Id", id));
@@ -95,7 +97,12 @@ namespace CcaServer
                         obj.Element(e.Name).ReplaceWith(e);
                     changed.Add(e);
                 }
-                if (r.Payload != null)
+                if (content != null)
+                {
+                    _surveyFiles[id] = content;
+                    SurveyFileChanged(id);
+                }
+                else if (r.Payload != null)
                     obj.SetElementValue("File", Convert.ToBase64String(r.Payload));
                 if (changed.Elements().Count() > 1)
                 {

@@ -28,6 +28,15 @@ public partial class Server
 
     public byte[] SurveyFileBytes(long taskId) => Encoding.UTF8.GetBytes(SurveyFile(taskId).ToString());
 
+    /// <summary>A task's file: its survey's task file, the file given with its OBJSET, or the seeded one in data/scripts/; null when it has none.</summary>
+    private byte[] TaskFile(string id, out string name)
+    {
+        XElement survey = ById(SurveysData.Elements("Survey"), id), task = new[] { "SurveyTask", "VBScriptTask", "CTScriptTask" }.Select(t => FindObject(t, id)).FirstOrDefault(t => t != null);
+        name = survey != null ? Path.GetFileName(V(survey, "File")) : V(task, "FileName") ?? "";
+        string seeded = Path.Combine(DataFolder, "scripts", name);
+        return survey != null ? SurveyFileBytes(Sid(survey)) : task?.Element("File") != null ? Convert.FromBase64String(V(task, "File")) : task != null && File.Exists(seeded) ? File.ReadAllBytes(seeded) : null;
+    }
+
     /// <summary>After a change of the task file: pushes QUOUPD and the task's OBJUPD.</summary>
     private void SurveyFileChanged(long taskId)
     {
@@ -102,13 +111,16 @@ public partial class Server
 
     private void RegisterSurveys()
     {
-        HandleSurvey("REQTSK", (r, s) =>
+        HandleAgent("REQTSK", (r, a) =>
         {
+            byte[] file = TaskFile(r.Arg(1), out string name);
+            if (file == null)
+                return NotFound;
             if (Views(r.Arg(0), CcaObjectType.Survey, r.Arg(1)) == false)
                 return Fail(ResultCode.WebServiceAccessDenied);
-            byte[] file = SurveyFileBytes(Sid(s)), chunk = file.Skip(int.Parse(r.Arg(2))).Take(int.Parse(r.Arg(3))).ToArray();
-            return Bytes(chunk, Path.GetFileName(V(s, "File")), file.Length.ToString(), chunk.Length.ToString(), Crc(chunk));
-        });
+            byte[] chunk = file.Skip(int.Parse(r.Arg(2))).Take(int.Parse(r.Arg(3))).ToArray();
+            return Bytes(chunk, name, file.Length.ToString(), chunk.Length.ToString(), Crc(chunk));
+        }, ResultCode.AuthenticateFailed_InvalidToken);
         foreach (string name in new[] { "SVAGID", "SVAQDT", "SVAUPI", "SVADEI" })
             HandleSurvey(name, (r, s) =>
             {

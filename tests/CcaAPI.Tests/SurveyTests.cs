@@ -51,6 +51,32 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
+        public void WorkingCopyOfAScriptTaskIsTheFileGivenWithIt()
+        {
+            var objects = _host.Http<ICcaObjects>();
+            byte[] script = Encoding.UTF8.GetBytes("MsgBox \"mine\"");
+            long id = 0;
+            Ok(objects.SetVBScriptTask(_token, new VBScriptTask { Name = "mine", FileName = "mine.vbs" }, null, ref id, _api.UploadFile(_token, "mine.vbs", script)));
+            Assert.Equal(script, Download(objects.GetWorkingCopy(_token, (int)CcaObject.ObjectTypes.VBScriptTask, id)));
+        }
+
+        [Fact]
+        public void ResourceChangedByUpdateTaskContentIsDownloadedAnew()
+        {
+            string message = null;
+            var objects = _host.Http<ICcaObjects>();
+            Ok(objects.GetSurveyTaskResource(_token, 11, 1, out string resourceToken));
+            Download(resourceToken);
+            Ok(objects.GetSurveyTaskSurveyXml(_token, 11, out string xml));
+            var survey = XElement.Parse(xml);
+            survey.Element("Resource").Value = "AQID";
+            Ok(_api.UpdateTaskContent(_token, 11, true, _api.UploadFile(_token, "survey11.xml", Encoding.UTF8.GetBytes(survey.ToString())), ref message));
+            Assert.True(Poll(() => objects.GetSurveyTaskSurveyXml(_token, 11, out xml) == OK && xml.Contains("AQID")));
+            Ok(objects.GetSurveyTaskResource(_token, 11, 1, out resourceToken));
+            Assert.Equal(new byte[] { 1, 2, 3 }, Download(resourceToken));
+        }
+
+        [Fact]
         public void UpdateTaskContentWarningIsDroppedOrConfirmed()
         {
             string message = null;

@@ -1,0 +1,1 @@
+MsgBox "Script task 13: hello from the stand-in"

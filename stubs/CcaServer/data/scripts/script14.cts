@@ -1,0 +1,2 @@
+// Script task 14
+Say("hello from the stand-in");
