@@ -125,7 +125,7 @@ namespace CcaServer
                     return NotFound;
                 n.Name = "Annotation";
                 if (old == null)
-                    n.SetElementValue("Id", CallsData.Elements("Annotation").Max(e => (long)e.Element("Id")) + 1);
+                    n.SetElementValue("Id", CallsData.Elements("Annotation").Max(e => (long?)e.Element("Id")) + 1 ?? 1);
                 old?.Remove();
                 CallsData.Add(n);
                 return Ok(V(n, "Id"));

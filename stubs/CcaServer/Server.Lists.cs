@@ -167,7 +167,8 @@ public partial class Server
         HandleAgent("JOBINS", (r, a) => Ok(new XElement("JobInstances", ListsData.Elements("JobInstance")
             .Where(j => MatchesFindArgs(r.Arg(1), n => n == "Running" ? (j.Element("End") == null).ToString() : V(j, n == "Date" ? "Start" : n)))).ToString()));
         HandleAgent("JOBRPS", (r, a) => Ok(new XElement("States", Objects("SpeechJobLink").Select(o => V(o, "Id")).Select(id => new XElement("RecordingProcessingJobLinkState",
-            new XElement("JobLinkId", id), new XElement("Running", RunningJob("SpeechJob", id) != null), ById(ListsData.Elements("LinkState"), id)?.Elements()))
+            new XElement("JobLinkId", id), new XElement("Running", RunningJob("SpeechJob", id) != null),
+            new[] { "Done", "Pending" }.Select(s => new XElement(s == "Done" ? "Processed" : s, CallsData.Elements("RecordingProcessingStatus").Count(p => V(p, "JobLinkId") == id && V(p, "Status") == s)))))
             .Where(s => MatchesFindArgs(r.Arg(1), n => V(s, n)))).ToString()));
         HandleAgent("SKGUSE", (r, a) =>
         {

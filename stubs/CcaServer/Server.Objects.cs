@@ -122,6 +122,8 @@ namespace CcaServer
                 if (refused != null || obj == null)
                     return refused ?? NotFound;
                 obj.Remove();
+                if (r.Arg(1) == "Report")
+                    ReportDef(r.Arg(2))?.Remove();
                 PushObjectChanged(r.Arg(1), new XElement(r.Arg(1), new XAttribute("Deleted", "true"), new XElement("Id", id)));
                 RaiseObjectEvent(r.Arg(1), id, "Deleted", "");
                 return Ok();

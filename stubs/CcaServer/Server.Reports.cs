@@ -88,9 +88,11 @@ namespace CcaServer
                 foreach (XElement p in def.Elements("ReportParameter"))
                 {
                     string v = values.TryGetValue(V(p, "Name"), out string given) ? given : V(p, "DefaultValue"), field = V(p, "Field"), op = V(p, "Op");
-                    if (v == null || V(p, "Type") == "DateTime" && !DateTime.TryParse(v, out _))
+                    bool date = V(p, "Type") == "DateTime";
+                    if (v == null || date && !DateTime.TryParse(v, out _))
                         return Fail(ResultCode.ReportNotRun);
-                    calls = calls.Where(c => (op == "Min" ? -Cmp(V(c, field), v) : op == "Max" ? Cmp(V(c, field), v) : Math.Abs(Cmp(V(c, field), v))) <= 0);
+                    Func<XElement, int> cmp = c => date ? DateTime.Parse(V(c, field)).CompareTo(DateTime.Parse(v)) : Cmp(V(c, field), v);
+                    calls = calls.Where(c => (op == "Min" ? -cmp(c) : op == "Max" ? cmp(c) : Math.Abs(cmp(c))) <= 0);
                 }
                 string group = V(def, "GroupBy");
                 string[] columns = group == null ? V(def, "Columns").Split(',') : new[] { group, "Calls", "Duration" };

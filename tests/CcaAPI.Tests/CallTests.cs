@@ -118,6 +118,18 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
+        public void AnnotationIsSavedOnceEveryOneWasDeleted()
+        {
+            List<Annotation> all = null;
+            Ok(_api.GetAnnotationsForCall(_token, 101, null, null, false, ref all));
+            all.ForEach(n => Ok(_api.DeleteAnnotation(_token, n.Id)));
+            var annotation = new Annotation { CallId = 104, Source = AnnotationSource.EditTool, AgentId = 2, Text = "first" };
+            Ok(_api.SaveAnnotation(_token, ref annotation));
+            Ok(_api.DeleteAnnotation(_token, annotation.Id));
+            all.ForEach(n => { n.Id = 0; Ok(_api.SaveAnnotation(_token, ref n)); });
+        }
+
+        [Fact]
         public void J27_SeeInListenInAndMessages_UnknownAgentRefused()
         {
             string host = null;

@@ -105,7 +105,7 @@ namespace CcaAPI.Tests
             List<RecordingProcessingJobLinkState> states = null;
             Ok(_api.StartJob(_token, JobType.SpeechJob, 32));
             Ok(_api.GetRecordingProcessingJobLinkState(_token, Pairs(("JobLinkId", "32")), ref states));
-            Assert.Equal((true, 12L, 3L), (states.Single().Running, states[0].Processed, states[0].Pending));
+            Assert.Equal((true, 1L, 1L), (states.Single().Running, states[0].Processed, states[0].Pending));
             Ok(_api.StopJob(_token, JobType.SpeechJob, 32));
 
             List<long> jobs = null, entries = null;

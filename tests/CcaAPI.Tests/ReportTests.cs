@@ -67,6 +67,19 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
+        public void DeletedReportTakesItsDefinitionAlong()
+        {
+            string file = _api.UploadFile(_token, "gone.xml", Encoding.UTF8.GetBytes("<Report Columns=\"Id\"><ReportParameter Field=\"Duration\" Op=\"Min\"><Id>1</Id><Name>Gone</Name><Type>Int</Type></ReportParameter></Report>"));
+            long id = 0, next = 0;
+            List<ReportParameter> parameters = null;
+            Ok(_reports.SetReport(_token, new Report { Name = "gone" }, null, ref id, file));
+            Ok(_reports.DeleteReport(_token, id));
+            Ok(_reports.SetReport(_token, new Report { Name = "without file" }, null, ref next));
+            Assert.Equal(ObjectNotFound, _reports.GetReportParameters(_token, next, ref parameters));
+            Ok(_reports.DeleteReport(_token, next));
+        }
+
+        [Fact]
         public void RunWithAParameterMissing_UnknownReport_AndAgentNotViewed_AreRefused()
         {
             long qid = 0;
