@@ -261,6 +261,12 @@ namespace CcaAPI
 					int progress = Convert.ToInt32((double)position / (double)size * 100);
 					_FileCache.UploadFileToCache(req.Bytes, strDataToken ,"",  progress);
 				}
+				else if (result == ResultCode.Success)
+				{
+					//no bytes: the file ends here
+					size = position;
+					_FileCache.UploadFileToCache(null, strDataToken, "", 100);
+				}
 				_FileCache.SetUploadFileToCacheProgressParameters(strDataToken,"", result, size);
 			}
 			_FileCache.CloseCachedObject(strDataToken);
@@ -480,7 +486,7 @@ namespace CcaAPI
 					FileStream fileStream = File.OpenRead(filepath);
 
 					byte[] buffer = new byte[1048576];
-					while (fileStream.Position < fileStream.Length - 1)
+					while (fileStream.Position < fileStream.Length)
 					{
 						int size = (int)fileStream.Length - (int)fileStream.Position;
 						if (size > 1048576)

@@ -139,11 +139,11 @@ namespace CcaAPI
                     if (authData == null || !(authData is AgentSession))
                     {
                         // Another thread may have cached this token since the lock at 48 was
-                        // released. Returning here instead of adding keeps one entry per token,
-                        // which the SingleOrDefault at 50 relies on, since it throws on
+                        // released. Returning that entry instead of adding keeps one entry per
+                        // token, which the SingleOrDefault at 50 relies on, since it throws on
                         // duplicates.
                         if (_authenticationRuntimeData.Any(d => d.Token == token))
-                            return authData;
+                            return _authenticationRuntimeData.Single(d => d.Token == token);
                         // The restriction comes from the current agent record, not from the token
                         // data.
                         authData = new AgentSession
@@ -207,7 +207,7 @@ namespace CcaAPI
                     if (authData == null || !(authData is AuthenticationTokenData))
                     {
                         if (_authenticationRuntimeData.Any(d => d.Token == token))
-                            return authData;
+                            return _authenticationRuntimeData.Single(d => d.Token == token);
                         authData = new AuthenticationTokenData
                         {
                             AgentId = agent.Id,
@@ -271,7 +271,7 @@ namespace CcaAPI
                     if (authData == null || !(authData is ExternalSession))
                     {
                         if (_authenticationRuntimeData.Any(d => d.Token == token))
-                            return authData;
+                            return _authenticationRuntimeData.Single(d => d.Token == token);
                         authData = new ExternalSession
                         {
                             AgentId = ses.AgentId,
@@ -511,11 +511,12 @@ namespace CcaAPI
 
 
 
+                                step = 0;
                                 string valueName = listName.Last();
                                 string valueType = listObjects.First().GetType().GetProperty(valueName).PropertyType.ToString();
                                 // This drops the first and last character, so a value token
                                 // shorter than two characters throws. The catch below then skips
-                                // that token.
+                                // that value, and the next token is read as a name.
                                 string valueStr = s.Substring(1, s.Length - 1);
                                 valueStr = valueStr.Substring(0, valueStr.Length - 1);
                                 object value = valueStr;
@@ -524,7 +525,6 @@ namespace CcaAPI
                                     value = Convert.ToInt32(valueStr);
                                 }
                                 listObjects.First().GetType().GetProperty(valueName).SetValue(listObjects[j - 1], value, null);
-                                step = 0;
                                 break;
 
                             default:

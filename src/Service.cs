@@ -51,10 +51,9 @@ namespace CcaAPI
             };
             ResultCode ret = SendQuery(packet);
             // The call id is read from the third answer field only when it is non-blank; otherwise
-            // the caller's value is kept. Convert.ToInt32 throws if the text is not an int or
-            // exceeds int range, even though callId is long.
+            // the caller's value is kept. Convert.ToInt64 throws if the text is not a long.
             if (!string.IsNullOrWhiteSpace(packet.Answer[2]))
-                callId = Convert.ToInt32(packet.Answer[2]);
+                callId = Convert.ToInt64(packet.Answer[2]);
             return ret;
         }
 
@@ -182,9 +181,9 @@ namespace CcaAPI
             if (authenticationData == null) return ResultCode.InvalidToken;
             lock (authenticationData.Subscriptions)
             {
-                // The lookup is not filtered by subscription kind, so this removes whichever
-                // subscription carries the key.
-                var subscription = authenticationData.Subscriptions.Where(s => s.ConnectionId == connectionId && s.Id == subscriptionId).SingleOrDefault();
+                // Only an update subscription with the key is removed; an event subscription
+                // may carry the same key.
+                var subscription = authenticationData.Subscriptions.OfType<ObjectUpdateSubscription>().Where(s => s.ConnectionId == connectionId && s.Id == subscriptionId).SingleOrDefault();
                 if (subscription != null)
                 {
                     subscription.ConnectionValid = false;
@@ -401,7 +400,7 @@ namespace CcaAPI
             if (authenticationData == null) return ResultCode.InvalidToken;
             lock (authenticationData.Subscriptions)
             {
-                var subscription = authenticationData.Subscriptions.Where(s => s.ConnectionId == connectionId && s.Id == subscriptionId).SingleOrDefault();
+                var subscription = authenticationData.Subscriptions.OfType<ObjectEventSubscription>().Where(s => s.ConnectionId == connectionId && s.Id == subscriptionId).SingleOrDefault();
                 if (subscription != null)
                 {
                     subscription.ConnectionValid = false;

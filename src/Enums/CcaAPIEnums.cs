@@ -110,11 +110,7 @@ namespace CcaAPI.Enums
         DeleteRecording = 21,
         AcknowledgeAlarm = 22,
         DeleteAlarm = 23,
-        /// <summary>
-        /// ReloadAllProjects shares 23 with DeleteAlarm, so the two cannot be told apart once
-        /// stored or sent as a number, and Enum.ToString on 23 may return either name.
-        /// </summary>
-        ReloadAllProjects = 23, // Duplicati
+        ReloadAllProjects = 24,
         DownloadFile = 25,
         UploadFile = 26,
         ViewLogFile = 27,

@@ -69,6 +69,7 @@ namespace CcaAPI.Tests
             Agent agent = null;
             Ok(_api.UserLogIn("agent1", "agent1", "Cati", ref token, ref remaining, ref agent));
             Assert.Equal((1800L, 4L), (remaining, agent.Id));
+            Assert.All(Enumerable.Range(0, 8).Select(i => System.Threading.Tasks.Task.Run(() => Auth(token, false))).ToList(), t => Assert.NotNull(t.Result));
             Assert.Equal(new[] { TokenType.Session, TokenType.Permanent, TokenType.ExternalSession, TokenType.Invalid }, new[] { Type(token), Type("perm-super"), Type("ext-agent1"), Type("made-up") });
             Assert.NotNull(_api.GetApplicationFile("ext-agent1", AppFileType.SupervisorSetup));
             Ok(_api.GetRemainingSession(token, ref before));

@@ -58,6 +58,10 @@ namespace CcaAPI.Tests
             long id = 0;
             Ok(objects.SetVBScriptTask(_token, new VBScriptTask { Name = "mine", FileName = "mine.vbs" }, null, ref id, _api.UploadFile(_token, "mine.vbs", script)));
             Assert.Equal(script, Download(objects.GetWorkingCopy(_token, (int)CcaObject.ObjectTypes.VBScriptTask, id)));
+            Ok(objects.SetVBScriptTask(_token, new VBScriptTask { Name = "empty", FileName = "empty.vbs" }, null, ref id, null));
+            lock (_host.CcaServer.Lock)
+                _host.CcaServer.FindObject("VBScriptTask", id).SetElementValue("File", "");
+            Assert.Empty(Download(objects.GetWorkingCopy(_token, (int)CcaObject.ObjectTypes.VBScriptTask, id)));
         }
 
         [Fact]
