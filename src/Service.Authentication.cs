@@ -138,9 +138,9 @@ namespace CcaAPI
                 {
                     if (authData == null || !(authData is AgentSession))
                     {
-                        // Another thread may have cached this token since the lock at 48 was
+                        // Another thread may have cached this token since the first lock was
                         // released. Returning that entry instead of adding keeps one entry per
-                        // token, which the SingleOrDefault at 50 relies on, since it throws on
+                        // token, which the SingleOrDefault at the top relies on, since it throws on
                         // duplicates.
                         if (_authenticationRuntimeData.Any(d => d.Token == token))
                             return _authenticationRuntimeData.Single(d => d.Token == token);
@@ -159,10 +159,10 @@ namespace CcaAPI
                     }
                     else
                     {
-                        (authData as AgentSession).AgentId = agent.Id;
-                        (authData as AgentSession).LastActivity = DateTime.Now;
-                        (authData as AgentSession).RestrictionId = agent.RestrictionId;
-                        (authData as AgentSession).ModuleId = ses.ModuleId;
+                        authData.AgentId = agent.Id;
+                        authData.LastActivity = DateTime.Now;
+                        authData.RestrictionId = agent.RestrictionId;
+                        authData.ModuleId = ses.ModuleId;
                     }
                 }
             }
@@ -222,10 +222,10 @@ namespace CcaAPI
                     }
                     else
                     {
-                        (authData as AuthenticationTokenData).AgentId = agent.Id;
-                        (authData as AuthenticationTokenData).LastActivity = DateTime.Now;
-                        (authData as AuthenticationTokenData).RestrictionId = agent.RestrictionId;
-                        (authData as AuthenticationTokenData).ModuleId = ses.ModuleId;
+                        authData.AgentId = agent.Id;
+                        authData.LastActivity = DateTime.Now;
+                        authData.RestrictionId = agent.RestrictionId;
+                        authData.ModuleId = ses.ModuleId;
                         (authData as AuthenticationTokenData).ExpirationTime = ses.ExpiresAt;
                     }
                 }
@@ -285,10 +285,10 @@ namespace CcaAPI
                     }
                     else
                     {
-                        (authData as ExternalSession).AgentId = agent.Id;
-                        (authData as ExternalSession).LastActivity = DateTime.Now;
-                        (authData as ExternalSession).RestrictionId = agent.RestrictionId;
-                        (authData as ExternalSession).ModuleId = ses.ModuleId;
+                        authData.AgentId = agent.Id;
+                        authData.LastActivity = DateTime.Now;
+                        authData.RestrictionId = agent.RestrictionId;
+                        authData.ModuleId = ses.ModuleId;
                     }
                 }
             }
@@ -335,12 +335,12 @@ namespace CcaAPI
         /// Dropping the cached restriction alone is not enough. Sessions hold a copied
         /// RestrictionId, so every cached token is flagged for re-verification as well.
         /// </summary>
-        protected void ResetSupervisorRestriction(long RestrictionId)
+        protected void ResetSupervisorRestriction(long restrictionId)
         {
             lock(lockSupervisorRestrictions)
             {
-                mapSupervisorRestrictions.Remove(RestrictionId);
-                mapSupervisorRestrictionLocks.Remove(RestrictionId);
+                mapSupervisorRestrictions.Remove(restrictionId);
+                mapSupervisorRestrictionLocks.Remove(restrictionId);
             }
             ResetCachedAuthenticationTokens();
         }
@@ -536,7 +536,7 @@ namespace CcaAPI
                     else
                         break;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
 
                 }
@@ -553,8 +553,8 @@ namespace CcaAPI
         {
             if (!_communicationThreadsStarted)
             {
-                WaitHandle[] handles2 = { _startThreadCommunicationEvent, _startThreadAsyncCommandEvent };
-                if (WaitHandle.WaitAll(handles2, 3000))
+                WaitHandle[] handles = { _startThreadCommunicationEvent, _startThreadAsyncCommandEvent };
+                if (WaitHandle.WaitAll(handles, 3000))
                     _communicationThreadsStarted = true;
             }
         }
