@@ -36,9 +36,6 @@ namespace CcaAPI
 		/// </summary>
 		public string GetWorkingCopyFileIdentifierFromMemoryObject(long taskId, int objtype = -1)
 		{
-			char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
-
-
 			string identifier = null;
 
 
@@ -115,8 +112,6 @@ namespace CcaAPI
 		/// </summary>
 		public string GetWorkingCopy(string apiToken, int objtype, long taskId)
 		{
-			char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
-			
 			string identifier = typeof(ContactCenter.Models.CcaObject.Task).Name + "_" + taskId.ToString();
 			switch (objtype)
 			{
@@ -192,7 +187,7 @@ namespace CcaAPI
 			if (memoryObject != null)
 			{
 				quotaObject =
-				memoryObject == null ? null : memoryObject.Objects.Cast<QuotaObject>().Where(o => o.SurveyId == taskId).SingleOrDefault();
+				memoryObject.Objects.Cast<QuotaObject>().Where(o => o.SurveyId == taskId).SingleOrDefault();
 			}
 
 			if (quotaObject != null)
@@ -246,9 +241,9 @@ namespace CcaAPI
 
 					long.TryParse(req.Answer[3], out size);
 
-					Crc32 Crc32 = new Crc32();
-					Crc32.ComputeHash(req.Bytes);
-					if (Crc32.CrcValue != receivedBytesCheckSum)
+					Crc32 crc32 = new Crc32();
+					crc32.ComputeHash(req.Bytes);
+					if (crc32.CrcValue != receivedBytesCheckSum)
 					{
 						result = ResultCode.ReceivedExceededChunkSize;
 					}
@@ -258,7 +253,7 @@ namespace CcaAPI
 						length = size - position;
 					}
 
-					int progress = Convert.ToInt32((double)position / (double)size * 100);
+					int progress = Convert.ToInt32((double)position / size * 100);
 					_FileCache.UploadFileToCache(req.Bytes, strDataToken ,"",  progress);
 				}
 				else if (result == ResultCode.Success)
@@ -423,10 +418,6 @@ namespace CcaAPI
 				return result;
 			}
 
-			var context = ContextFactory.Create();
-			context.LanguageId = quotaObject.Quota.Survey.DefaultLanguageId;
-
-
 			ISurvey survey = quotaObject.Quota.Survey;
 
 			resources = survey.Resources.Select(resource => new ResourceInformation() { Id = resource.Id, Name = resource.Name, Checksum = resource.GetChecksum() });
@@ -450,8 +441,6 @@ namespace CcaAPI
 			{
 				return ResultCode.ResourceNotFound;
 			}
-
-			char[] invalidFilenameChars = Path.GetInvalidFileNameChars();
 
 			string fileIdentifier = "SurveyTask_" + taskId.ToString() + "_Resource_" + resource.Name; 
 			
@@ -494,7 +483,7 @@ namespace CcaAPI
 							size = 1048576;
 						}
 						fileStream.Read(buffer, 0, size);
-						_FileCache.UploadFileToCache(buffer, dataToken, "", (int)((double)fileStream.Position * 100 / (double)fileStream.Length), size, (size < 1048576) ? true : false);
+						_FileCache.UploadFileToCache(buffer, dataToken, "", (int)((double)fileStream.Position * 100 / fileStream.Length), size, size < 1048576);
 					}
 					_FileCache.SetUploadFileToCacheProgressParameters(dataToken,"", ResultCode.Success, fileStream.Length);
 					fileStream.Close();
@@ -529,16 +518,15 @@ namespace CcaAPI
 			{
 				return result;
 			}
-			Crc32 Crc32 = new Crc32();
-			Crc32.ComputeHash(quotaObject.Survey);
-			uint Crc32Value = Crc32.CrcValue;
+			Crc32 crc32 = new Crc32();
+			crc32.ComputeHash(quotaObject.Survey);
 
 			if (type == InterviewDataFormat.Dat)
 			{
 				SocketRequest req = new SocketRequest(SocketName.SNDINT)
 				{
 					Bytes = data,
-					Args = new[] { surveyId.ToString(), "", data.Length.ToString(), Crc32Value.ToString() },
+					Args = new[] { surveyId.ToString(), "", data.Length.ToString(), crc32.CrcValue.ToString() },
 					ParameterCount = new[] { 5 }
 				};
 				SendQuery(req);
@@ -546,11 +534,9 @@ namespace CcaAPI
 			}
 			else if (type == InterviewDataFormat.Xml)
 			{
-				SurveySendFrom sendFrom = SurveySendFrom.FromCCAAPI;
-
 				SocketRequest req = new SocketRequest(SocketName.AFCINT)
 				{
-					Args = new[] { token, surveyId.ToString(), ((int)sendFrom).ToString() }
+					Args = new[] { token, surveyId.ToString(), ((int)SurveySendFrom.FromCCAAPI).ToString() }
 				};
 				SendQuery(req, 1, data);
 				result = (ResultCode)int.Parse(req.Answer[1]);
