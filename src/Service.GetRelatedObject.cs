@@ -71,12 +71,12 @@ namespace CcaAPI
 
                         long lLocationOutboundGroupId = -1;
 
-                        Agent agent1 = _objects.First(o => o.ObjectType == typeof(Agent)).Objects.Cast<Agent>().SingleOrDefault(s => s.Id == lAgentId);
+                        Agent currentAgent = _objects.First(o => o.ObjectType == typeof(Agent)).Objects.Cast<Agent>().SingleOrDefault(s => s.Id == lAgentId);
 
-                        if (agent1 == null)
+                        if (currentAgent == null)
                             break;
 
-                        lLocationOutboundGroupId = agent1.Memberships.OutboundGroupId;
+                        lLocationOutboundGroupId = currentAgent.Memberships.OutboundGroupId;
 
                         if (lLocationOutboundGroupId > 0)
                         {
@@ -96,28 +96,28 @@ namespace CcaAPI
                     case CcaObjectType.MessageJobLink:
                     case CcaObjectType.IvrJobLink:
                         // These job types are matched against the group's TaskId, not its Id.
-                        OutboundGroup outboundGroup1 = _objects.First(o => o.ObjectType == typeof(OutboundGroup)).Objects.Cast<OutboundGroup>().SingleOrDefault(s => s.TaskId == lSourceObjectId);
+                        OutboundGroup jobOutboundGroup = _objects.First(o => o.ObjectType == typeof(OutboundGroup)).Objects.Cast<OutboundGroup>().SingleOrDefault(s => s.TaskId == lSourceObjectId);
 
-                        if (outboundGroup1 != null)
+                        if (jobOutboundGroup != null)
                         {
-                            lTargetObjectId = outboundGroup1.Id;
+                            lTargetObjectId = jobOutboundGroup.Id;
                             return true;
                         }
 
                         break;
                     case CcaObjectType.List:
-                        List myList = _objects.First(o => o.ObjectType == typeof(List)).Objects.Cast<List>().SingleOrDefault(s => s.Id == lSourceObjectId);
+                        List list = _objects.First(o => o.ObjectType == typeof(List)).Objects.Cast<List>().SingleOrDefault(s => s.Id == lSourceObjectId);
 
                         // Lists aimed at any other target type do not resolve.
-                        if (myList == null || myList.TargetType != ListTargetType.OutboundGroup)
+                        if (list == null || list.TargetType != ListTargetType.OutboundGroup)
                             break;
 
-                        OutboundGroup outboundGroup2 = _objects.First(o => o.ObjectType == typeof(OutboundGroup)).Objects.Cast<OutboundGroup>().SingleOrDefault(s => s.Id == myList.TargetId);
+                        OutboundGroup listOutboundGroup = _objects.First(o => o.ObjectType == typeof(OutboundGroup)).Objects.Cast<OutboundGroup>().SingleOrDefault(s => s.Id == list.TargetId);
 
-                        if (outboundGroup2 == null)
+                        if (listOutboundGroup == null)
                             break;
 
-                        lTargetObjectId = outboundGroup2.Id;
+                        lTargetObjectId = listOutboundGroup.Id;
 
                         return true;
                 }
@@ -192,18 +192,18 @@ namespace CcaAPI
         }
 
         /// <summary>
-        /// Returns only the object type and drops the cache type. Returns null when the lookup
+        /// Returns only the object type and drops the settings type. Returns null when the lookup
         /// fails.
         /// </summary>
         private Type GetTypeForCcaObjectType(CcaObjectType ccaType)
         {
-            Type _type = null;
-            Type _cacheType = null;
+            Type objectType = null;
+            Type settingsType = null;
 
-            if (!GetTypesForCcaObjectType(ccaType, ref _type, ref _cacheType))
+            if (!GetTypesForCcaObjectType(ccaType, ref objectType, ref settingsType))
                 return null;
 
-            return _type;
+            return objectType;
         }
 
     }
