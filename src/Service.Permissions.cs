@@ -297,27 +297,27 @@ namespace CcaAPI
             // Exactly one Restriction must come back for the token's RestrictionId. None or
             // several is reported as InconsistentObject rather than picking one.
             if (restrictions.Count() != 1) { return ResultCode.InconsistentObject; }
-            var RestrictionManagement = restrictions.First().RestrictionManagement;
+            var restrictionManagement = restrictions.First().RestrictionManagement;
 
             // Reset before the switch so that an option with no case below returns false together
             // with Success.
             allowed = false;
             switch (option)
             {
-                case SupervisorRestriction.GeneralOption.DirectAccessData: allowed = RestrictionManagement.AllowDirectAccessData; break;
-                case SupervisorRestriction.GeneralOption.ChangeLoggingSettings: allowed = RestrictionManagement.AllowChangeLoggingSettings; break;
-                case SupervisorRestriction.GeneralOption.DeleteRecordings: allowed = RestrictionManagement.AllowDeleteRecordings; break;
-                case SupervisorRestriction.GeneralOption.EditAuthenticationTokens: allowed = RestrictionManagement.AllowEditAuthenticationTokens; break;
-                case SupervisorRestriction.GeneralOption.GeneralChanges: allowed = RestrictionManagement.AllowGeneralChanges; break;
-                case SupervisorRestriction.GeneralOption.ViewEditDatabaseConnectionConfigurations: allowed = RestrictionManagement.AllowViewEditDatabaseConnectionConfigurations; break;
-                case SupervisorRestriction.GeneralOption.ViewEditModules: allowed = RestrictionManagement.AllowViewEditModules; break;
-                case SupervisorRestriction.GeneralOption.StopAnyReport: allowed = RestrictionManagement.AllowStopAnyReport; break;
-                case SupervisorRestriction.GeneralOption.ViewAlarms: allowed = RestrictionManagement.AllowViewAlarms; break;
-                case SupervisorRestriction.GeneralOption.ViewAuthenticationTokens: allowed = RestrictionManagement.AllowViewAuthenticationTokens; break;
-                case SupervisorRestriction.GeneralOption.ViewRecodings: allowed = RestrictionManagement.AllowViewRecordings; break;
-                case SupervisorRestriction.GeneralOption.ViewLiveCalls: allowed = RestrictionManagement.AllowViewLiveCalls; break;
-                case SupervisorRestriction.GeneralOption.ViewLogging: allowed = RestrictionManagement.AllowViewLoggingSettings; break;
-                case SupervisorRestriction.GeneralOption.ViewWebConnections: allowed = RestrictionManagement.AllowViewWebConnections; break;
+                case SupervisorRestriction.GeneralOption.DirectAccessData: allowed = restrictionManagement.AllowDirectAccessData; break;
+                case SupervisorRestriction.GeneralOption.ChangeLoggingSettings: allowed = restrictionManagement.AllowChangeLoggingSettings; break;
+                case SupervisorRestriction.GeneralOption.DeleteRecordings: allowed = restrictionManagement.AllowDeleteRecordings; break;
+                case SupervisorRestriction.GeneralOption.EditAuthenticationTokens: allowed = restrictionManagement.AllowEditAuthenticationTokens; break;
+                case SupervisorRestriction.GeneralOption.GeneralChanges: allowed = restrictionManagement.AllowGeneralChanges; break;
+                case SupervisorRestriction.GeneralOption.ViewEditDatabaseConnectionConfigurations: allowed = restrictionManagement.AllowViewEditDatabaseConnectionConfigurations; break;
+                case SupervisorRestriction.GeneralOption.ViewEditModules: allowed = restrictionManagement.AllowViewEditModules; break;
+                case SupervisorRestriction.GeneralOption.StopAnyReport: allowed = restrictionManagement.AllowStopAnyReport; break;
+                case SupervisorRestriction.GeneralOption.ViewAlarms: allowed = restrictionManagement.AllowViewAlarms; break;
+                case SupervisorRestriction.GeneralOption.ViewAuthenticationTokens: allowed = restrictionManagement.AllowViewAuthenticationTokens; break;
+                case SupervisorRestriction.GeneralOption.ViewRecodings: allowed = restrictionManagement.AllowViewRecordings; break;
+                case SupervisorRestriction.GeneralOption.ViewLiveCalls: allowed = restrictionManagement.AllowViewLiveCalls; break;
+                case SupervisorRestriction.GeneralOption.ViewLogging: allowed = restrictionManagement.AllowViewLoggingSettings; break;
+                case SupervisorRestriction.GeneralOption.ViewWebConnections: allowed = restrictionManagement.AllowViewWebConnections; break;
             }
 
             // Success only means the option was read. The permission itself is in allowed.

@@ -39,7 +39,7 @@ namespace CcaAPI
 {
     public partial class Service : IAgentService, IAgentService_V1, IDuplexAgentService, IDuplexAgentService_V1, ICcaObjects, ICcaObjects_V1, IDuplexCcaObjects, IDuplexCcaObjects_V1, ICcaQuota, ICcaQuota_V1, IDuplexCcaQuota, IDuplexCcaQuota_V1, ICcaReports, ICcaReports_V1, IDuplexCcaReports, IDuplexCcaReports_V1, IService, IService_V1, IDuplexService, IDuplexService_V1
     {
-        #region implementation missing fileds
+        #region Recording files
 
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace CcaAPI
                     // Index 3 of the answer holds the file path, read only when the query was
                     // handled or the download is still in progress. For any other result the path
                     // stays empty and the method still goes on to the token steps below.
-                    strOriginalFilePath = (string)req.Answer[3];
+                    strOriginalFilePath = req.Answer[3];
                 }
 
             }

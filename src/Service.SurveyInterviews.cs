@@ -599,8 +599,7 @@ namespace CcaAPI
                 };
 
                 // Send query and get result
-                ResultCode resultCode = SendQuery(req);
-                return resultCode;
+                return SendQuery(req);
             } catch (Exception e) {
                 Service.log.Error(e);
                 return ResultCode.ObjectRead_Failed;
@@ -746,7 +745,6 @@ namespace CcaAPI
                         // surfaces as a fault although the update already went through.
                         var q = quotaFactory.Quota.Survey.Questions.SingleOrDefault(qid => qid.Id == questionId);
                         if (q != null) {
-                            var currentQuestion = new Models.Question(q);
                             question.ParentId = q.ParentId;
                             question.AlwaysLinkExclusiveResponses = q.AlwaysLinkExclusiveResponses;
                         }

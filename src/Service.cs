@@ -287,11 +287,10 @@ namespace CcaAPI
             j.Add(objectType.ToString(), jsonobject);
             jsonResponse = j.ToString();
 
-            JObject o = jsonobject;
             int id = 0;
             // id stays 0 when Id is missing or not a valid int. The Ids filter and the restriction
             // check then see 0.
-            int.TryParse((string)o["Id"], out id);
+            int.TryParse((string)jsonobject["Id"], out id);
 
             // The lock order is the session list first, then each session's Subscriptions.
             // TriggerObjectEvent uses the same order, and the subscribe methods take only the
@@ -313,7 +312,7 @@ namespace CcaAPI
                                 if (subscription.Properties != null && subscription.Properties.Count() > 0)
                                 { //do we have to check properties for update
                                     bool hasPropValue = false;
-                                    foreach (var node in o.Children())
+                                    foreach (var node in jsonobject.Children())
                                         if (node is JProperty)
                                         {
                                             JProperty p = node as JProperty;
