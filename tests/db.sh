@@ -1,5 +1,5 @@
 #!/bin/bash
-# PostgreSQL for the database connection tests (J32): installs it when missing, starts it, creates role and database ccaapi (password ccaapi).
+# PostgreSQL for the database connection tests: installs it when missing, starts it, creates role and database ccaapi (password ccaapi).
 set -euo pipefail
 if ! command -v pg_ctlcluster >/dev/null 2>&1; then
     apt-get update

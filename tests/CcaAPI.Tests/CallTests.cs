@@ -60,7 +60,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J23_CallSearchByDateRange_SyncAsyncAndDetails()
+        public void CallSearchByDateRange_SyncAsyncAndDetails()
         {
             List<StatCall> calls = null, later = null;
             long requestId = 0;
@@ -78,7 +78,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J24_RecordingFileDownloads_ThenDeletedRecordingIsGone()
+        public void RecordingFileDownloads_ThenDeletedRecordingIsGone()
         {
             Recording recording = null;
             Ok(GetFile(101, out byte[] bytes));
@@ -90,7 +90,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J24_ProcessingStatus_AndDeletionDates()
+        public void ProcessingStatus_AndDeletionDates()
         {
             List<RecordingProcessingStatus> statuses = null;
             Recording recording = null;
@@ -104,7 +104,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J25_AnnotationSavedFoundAndDeleted()
+        public void AnnotationSavedFoundAndDeleted()
         {
             var annotation = new Annotation { CallId = 104, Source = AnnotationSource.EditTool, AgentId = 2, Start = 100, Length = 50, Text = "Edited out" };
             var condition = new FindAnnotationNestedCondition { Conditions = new List<FindCondition> { new FindCondition { Field = "Text", Operator = FindOperator.Contains, Value = "edited" } } };
@@ -130,7 +130,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J27_SeeInListenInAndMessages_UnknownAgentRefused()
+        public void SeeInListenInAndMessages_UnknownAgentRefused()
         {
             string host = null;
             int port = 0;
@@ -153,7 +153,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J28_SubscriberGetsCallEventsOfNamedAgentOnly_NoneAfterUnsubscribe()
+        public void SubscriberGetsCallEventsOfNamedAgentOnly_NoneAfterUnsubscribe()
         {
             var events = new Callback();
             var duplex = _host.Duplex<IDuplexService>(events);
@@ -169,7 +169,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J29_ManualCallEndsWithResultAndFields()
+        public void ManualCallEndsWithResultAndFields()
         {
             CallDetails details = null;
             long callId = StartCall("agent1", out string token);
@@ -183,7 +183,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J31_ImportedStatisticsShowUpInCallSearch()
+        public void ImportedStatisticsShowUpInCallSearch()
         {
             List<StatCall> calls = null;
             string data = _api.UploadFile(_token, "stats.csv", Encoding.UTF8.GetBytes("Id;AgentId;ListId;ContactId;Number;Start;Duration;CallResult\n9001;77;20;1;0309999;2023-06-01T08:00:00;30;0\n"));

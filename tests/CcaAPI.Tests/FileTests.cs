@@ -13,7 +13,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J30_FileUploadedInThreePartsDownloadsWholeAndInParts()
+        public void FileUploadedInThreePartsDownloadsWholeAndInParts()
         {
             byte[] data = new byte[300000];
             new System.Random(30).NextBytes(data);

@@ -51,7 +51,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J5_ObjectListAndCreateGetChangeDeleteOfTwoTypes()
+        public void ObjectListAndCreateGetChangeDeleteOfTwoTypes()
         {
             List<EnumDefinition> types = null;
             Ok(_c.GetObjectList(_token, ref types));
@@ -79,7 +79,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J6_PermissionsDifferForSuperAndLimited_ViewDeniedHidesAgent()
+        public void PermissionsDifferForSuperAndLimited_ViewDeniedHidesAgent()
         {
             string limited = _host.LogIn("limited");
             bool create = false, view = false, general = false, editInGroup = false, edit = false;
@@ -99,7 +99,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J7_DuplexSubscriberGetsChangedPropertiesAndEventsUntilUnsubscribed()
+        public void DuplexSubscriberGetsChangedPropertiesAndEventsUntilUnsubscribed()
         {
             long link = SetJobLink("before");
             var cb = new Callback();

@@ -29,7 +29,7 @@ namespace CcaAPI.Tests
         private void SetTarget(int token, int? target) => Ok(_quota.SetQuotaValues(_token, 10, new List<QuotaValues> { new QuotaValues { Token = token, Target = target } }));
 
         [Fact]
-        public void J15_QuotaIsReadLockedSavedAndReverted()
+        public void QuotaIsReadLockedSavedAndReverted()
         {
             Assert.Equal(("Male", 1, 50), (Node(2).Name, Node(2).ParentToken, Node(2).Target));
             Ok(_quota.DoLock(_token, 10, true));
@@ -51,7 +51,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J16_StructureEditsUnderTheLockAndVerify()
+        public void StructureEditsUnderTheLockAndVerify()
         {
             int group = 0, range = 0, broken = 0;
             Ok(_quota.DoLock(_token, 10, true));
@@ -75,7 +75,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J17_AvailabilityFollowsSavedTargetsAndAllocationsAreKept()
+        public void AvailabilityFollowsSavedTargetsAndAllocationsAreKept()
         {
             Dictionary<int, QuotaAvailabilityDetails> before = null, after = null;
             Ok(_quota.GetAvailability(_token, 10, 20, ContactMode.Cati, ref before));
@@ -100,7 +100,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J18_SubscriberHearsOfAnotherClientsSaveUntilUnsubscribed()
+        public void SubscriberHearsOfAnotherClientsSaveUntilUnsubscribed()
         {
             var events = new Callback();
             var duplex = _host.Duplex<IDuplexCcaQuota>(events);
@@ -130,7 +130,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J19_FaceAgentGetsTheSurveyOfItsCapiGroupWithQuota()
+        public void FaceAgentGetsTheSurveyOfItsCapiGroupWithQuota()
         {
             Ok(_host.Http<IAgentService_V1>().GetFaceSurveys(_host.LogIn("agent1", "Face"), out var surveys));
             var task = Assert.Single(surveys);

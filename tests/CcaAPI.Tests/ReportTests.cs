@@ -35,7 +35,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J20_ReportIsCreatedRunWithValuesAndDeleted_ObjectReportsRunForAnAgent()
+        public void ReportIsCreatedRunWithValuesAndDeleted_ObjectReportsRunForAnAgent()
         {
             string file = _api.UploadFile(_token, "long.xml", Encoding.UTF8.GetBytes("<Report GroupBy=\"AgentId\"><ReportParameter Field=\"Duration\" Op=\"Min\">"
                 + "<Id>1</Id><Name>MinDuration</Name><Type>Int</Type></ReportParameter></Report>"));

@@ -29,14 +29,14 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J1_StartedServiceHoldsSeededObjectsAndServiceId()
+        public void StartedServiceHoldsSeededObjectsAndServiceId()
         {
             Assert.Equal((string)_host.CcaServer.Data.Element("Sessions").Attribute("ServiceId"), _api.GetServiceId());
             Assert.Equal(_host.CcaServer.Objects("Agent").Select(e => (long)e.Element("Id")).OrderBy(i => i), _host.Memory<Agent>().Select(a => a.Id).OrderBy(i => i));
         }
 
         [Fact]
-        public void J2_StatusAndSettingsAnswerFromStandInAndService()
+        public void StatusAndSettingsAnswerFromStandInAndService()
         {
             string time = null;
             Ok(_api.GetServerTime(ref time));
@@ -62,7 +62,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J3_SignInSessionsAndLogOut()
+        public void SignInSessionsAndLogOut()
         {
             string token = null, other = null, session = null;
             long remaining = 0, before = 0, later = 0, kept = 0;
@@ -87,7 +87,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J4_PermanentTokenIsListedUntilDeleted()
+        public void PermanentTokenIsListedUntilDeleted()
         {
             var made = new AuthenticationToken { UserId = 2, ModuleId = 3, ExpiresAt = DateTime.UtcNow.AddDays(1) };
             Ok(_api.SetAuthenticationToken(_token, ref made));

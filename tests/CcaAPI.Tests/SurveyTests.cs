@@ -38,7 +38,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J8_WorkingCopyDownloadsTaskFileAndSurveyXmlAndResourceAreRead()
+        public void WorkingCopyDownloadsTaskFileAndSurveyXmlAndResourceAreRead()
         {
             var objects = _host.Http<ICcaObjects>();
             byte[] file = Download(objects.GetWorkingCopy(_token, (int)CcaObject.ObjectTypes.SurveyTask, 11));
@@ -100,7 +100,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J9_SetSurveyOnlineAndReloadChangeServerStateAndDatabaseSettingsDecrypt()
+        public void SetSurveyOnlineAndReloadChangeServerStateAndDatabaseSettingsDecrypt()
         {
             string message = null;
             Assert.Equal(ObjectNotFound, _api.SetSurveyOnline(_token, 10, 1, false, true, ref message));
@@ -120,7 +120,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J10_SurveyQuestionsReadAndUpdatedQuestionShownAfterwards()
+        public void SurveyQuestionsReadAndUpdatedQuestionShownAfterwards()
         {
             Survey survey = null;
             IEnumerable<Question> questions = null;
@@ -135,7 +135,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J11_InterviewSearchesEndWithTheMatchingInterviews()
+        public void InterviewSearchesEndWithTheMatchingInterviews()
         {
             List<long> ids = null;
             Ok(_api.GetFindSurveyInterviewIdsResult(_token, Find(new FindSurveyInterviewsFilter { After = new DateTime(2024, 5, 2, 12, 0, 0) }), ref ids));
@@ -151,7 +151,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J12_InterviewsAddedAsDatAndXmlAreReadUpdatedAndDeleted()
+        public void InterviewsAddedAsDatAndXmlAreReadUpdatedAndDeleted()
         {
             var service = _host.Http<IService>();
             Ok(service.AddOrUpdateInterview(_token, 11, Encoding.UTF8.GetBytes("<Interview Id=\"21\" Completed=\"0\"><R Q=\"2\">by xml</R></Interview>"), InterviewDataFormat.Xml));
@@ -171,7 +171,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J13_SupervisorActionsAreLoggedByTheServer()
+        public void SupervisorActionsAreLoggedByTheServer()
         {
             string comment = "audit " + Guid.NewGuid();
             Ok(_api.AddSupervisorActionGetSurveyInterviewData(_token, 11, 1, comment));
@@ -185,7 +185,7 @@ namespace CcaAPI.Tests
         }
 
         [Fact]
-        public void J14_FeedbackFoundByConditionsWithScreenshotAndInterview()
+        public void FeedbackFoundByConditionsWithScreenshotAndInterview()
         {
             List<SurveyFeedback> feedback = null;
             Ok(_api.FindSurveyFeedback(_token, 0, 10, new FindSurveyFeedbackConditions { AgentId = 4, Before = new DateTime(2024, 6, 1) }, ref feedback));
