@@ -39,7 +39,7 @@ namespace CcaAPI
 
         #endregion fields
 
-        #region properties
+        #region Cati calls
 
         public ResultCode CatiStartManualCall(string token, string number, string tag, ref long callId)
         {
@@ -73,7 +73,7 @@ namespace CcaAPI
             };
             return SendQuery(packet);
         }
-        #endregion properties
+        #endregion Cati calls
 
         public ResultCode GetFaceSurveys(string token, out IEnumerable<ClientFaceSurveyTask> surveys)
         {
